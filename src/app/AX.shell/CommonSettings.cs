@@ -261,7 +261,7 @@ public sealed class CommonSettings : SettingsBook<CommonSettings.State>
          if (shortcuts.TryGetValue(def.Id, out var key) && !string.IsNullOrWhiteSpace(key))
          {
             if (!ShortcutKey.TryParse(key, out var parsed)) throw new ArgumentException("쓸 수 없는 단축키입니다 · " + def.Label);
-            if (def.Scope is ShortcutScope.App && !parsed.CanBeGlobal) throw new ArgumentException("전역 단축키는 F 키 · PrtSc 이거나 Ctrl·Alt·Shift 조합이라야 합니다 · " + def.Label);
+            if (def.Scope is ShortcutScope.Global && !parsed.CanBeGlobal) throw new ArgumentException("전역 단축키는 F 키 · PrtSc 이거나 Ctrl·Alt·Shift 조합이라야 합니다 · " + def.Label);
             var label = parsed.ToString();
             if (label != def.Default) next[def.Id] = label;
          }
