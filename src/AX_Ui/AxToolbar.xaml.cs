@@ -564,8 +564,8 @@ public partial class AxToolbar : UserControl
     /// <summary>도구 창이 알린 녹화 시작 · 끝에 맞춰 표시를 고친다.</summary>
     private nint OnWindowMessage(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
     {
-        if (msg == ToolSignal.Message && wParam.ToInt32() is (int)ToolStateKind.RecordingStarted
-            or (int)ToolStateKind.RecordingStopped)
+        if (msg == ToolSignal.Message && wParam.ToInt32() is (int)ToolSignalKind.RecordingStarted
+            or (int)ToolSignalKind.RecordingStopped)
             Dispatcher.BeginInvoke(new System.Action(RefreshStates));
         return System.IntPtr.Zero;
     }

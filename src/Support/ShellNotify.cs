@@ -29,6 +29,14 @@ static class ShellNotify
         lock (Gate) Pending.Add((shellEvent, path));
     }
 
+    /// Hands every pending event to the shell once, then starts a new batch.
+    public static void Flush()
+    {
+        List<(int Event, string Path)> batch;
+        lock (Gate) { batch = Pending.Distinct().ToList(); Pending.Clear(); }
+        foreach (var (shellEvent, path) in batch) Send(shellEvent, path);
+    }
+
     static void Send(int shellEvent, string path)
     {
         if (SentForTest is { } sent) { sent(shellEvent, path); return; }

@@ -110,7 +110,7 @@ internal static class AppShortcuts
                         shortcut.WorkingDirectory = Path.GetDirectoryName(launcher);
                         shortcut.Description = AxPackage.Current.IsBundle ? "EVRARO Tools · 마지막으로 닫은 도구를 엽니다" : AxPackage.Current.Title;
                         shortcut.Save();
-                        ShellNotify.Note(existed ? SHCNE.UPDATEITEM : SHCNE.CREATE, link);
+                        ShellNotify.Note(existed ? ShellNotify.UpdateItem : ShellNotify.Create, link);
                         made.Add(folder);
                         break;
                     }
@@ -158,7 +158,7 @@ internal static class AppShortcuts
                 if (PointsHere(shell, path))
                 {
                     File.Delete(path);
-                    ShellNotify.Note(SHCNE.DELETE, path);
+                    ShellNotify.Note(ShellNotify.Delete, path);
                 }
             }
             catch (Exception ex) when (ex is COMException or IOException or UnauthorizedAccessException)
@@ -176,7 +176,7 @@ internal static class AppShortcuts
             if (Directory.Exists(OldMenuFolder) && !Directory.EnumerateFileSystemEntries(OldMenuFolder).Any())
             {
                 Directory.Delete(OldMenuFolder);
-                ShellNotify.Note(SHCNE.RMDIR, OldMenuFolder);
+                ShellNotify.Note(ShellNotify.RemoveDir, OldMenuFolder);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
