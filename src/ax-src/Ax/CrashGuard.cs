@@ -16,6 +16,9 @@ namespace AX
         /// <summary>지금 도는 도구의 id(실행 파일 이름).</summary>
         public static string Tool { get; } = (Path.GetFileNameWithoutExtension(Environment.ProcessPath) ?? "ax").ToLowerInvariant();
 
+        /// <summary>AX 도구의 이름인가 — 다른 프로그램이 남긴 신고는 거른다.</summary>
+        public static bool IsAxToolName(string name) => ToolTable.Find(name) != null;
+
         public static string LogPath => Path.Combine(SettingsFolder.Default, "logs", Tool + ".log");
 
         /// <summary>넘어간 앞의 기록 — axi.log 의 앞은 axi.old.log.</summary>
