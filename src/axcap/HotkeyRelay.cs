@@ -114,7 +114,7 @@ public sealed class HotkeyRelay : IDisposable {
     _ = Task.Run(async () => {
       var noted = false;
       while (!_disposed && !IsOwner) {
-        var answer = AskOwner(new("hotkeys", action: "yield", note: Environment.ProcessId.ToString()));
+        var answer = AskOwner(new ToolMessage("hotkeys", action: "yield", note: Environment.ProcessId.ToString()));
         if (answer is { Action: "ok" } || SlotEmpty())
           break;
         if (!noted) {
@@ -314,7 +314,7 @@ public sealed class HotkeyRelay : IDisposable {
 
   static string Refused(string? key) => "다른 프로그램이 쓰고 있는 전역 단축키라 저장하지 않았습니다" + (string.IsNullOrEmpty(key) ? "" : " · " + key) + " · 녹화 단축키는 그대로 듣습니다.";
 
-  static ToolMessage? AskOwner(Dictionary<string, string> table) => AskOwner(new("hotkeys", action: "try", note: JsonSerializer.Serialize(table)));
+  static ToolMessage? AskOwner(Dictionary<string, string> table) => AskOwner(new ToolMessage("hotkeys", action: "try", note: JsonSerializer.Serialize(table)));
 
   /// <summary>키 주인에게 묻고, 따로 연 답 채널에서 답을 받는다.</summary>
   static ToolMessage? AskOwner(ToolMessage question) {

@@ -6,7 +6,19 @@ using System.Text.Json.Serialization;
 /// <summary>
 /// 도구 사이에 파이프로 오가는 기별 하나. 한 줄의 JSON 으로 적고 읽는다.
 /// </summary>
-public sealed record ToolMessage(string Cmd, string? Path = null, string? Action = null, string? Note = null) {
+public sealed record ToolMessage {
+  public ToolMessage(string cmd, string? path = null, string? action = null, string? note = null) {
+    Cmd = cmd;
+    Path = path;
+    Action = action;
+    Note = note;
+  }
+
+  public string Cmd { get; init; }
+  public string? Path { get; init; }
+  public string? Action { get; init; }
+  public string? Note { get; init; }
+
   /// <summary>보낸 창의 자리(X Y W H) — 받는 도구가 그 자리에 창을 연다.</summary>
   public string? Frame { get; init; }
 
