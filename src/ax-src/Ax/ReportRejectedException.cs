@@ -6,7 +6,7 @@ namespace AX
     /// <summary>신고 받는 곳이 신고를 거절했다. Permanent 면 같은 신고를 다시 보내도 받지 않는다(다시 묻지 않는다).</summary>
     public sealed class ReportRejectedException : HttpRequestException
     {
-        public ReportRejectedException(int status, string error, bool permanent)
+        public ReportRejectedException(int status, string? error, bool permanent)
             : base($"신고를 받지 않음 · {status}" + (error == null ? "" : " · " + error), null, (HttpStatusCode)status)
         {
             Status = status;
@@ -18,6 +18,6 @@ namespace AX
 
         public int Status { get; }
 
-        public string Error { get; }
+        public string? Error { get; }
     }
 }

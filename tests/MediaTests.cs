@@ -1,0 +1,111 @@
+using System.IO;
+using System.Text.Json;
+
+/// <summary>ThumbStore is one store for the process, and CommonSettings configures it when it reads: one collection for both.</summary>
+[CollectionDefinition("thumb store", DisableParallelization = true)]
+public class ThumbStoreCollection;
+
+[Collection("thumb store")]
+public class MediaTests
+{
+    static async Task<string> MakeClip(TempFolder temp)
+    {
+        var clip = temp.File("clip.mp4");
+        await MediaTools.RunAsync("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=size=160x90:rate=10:duration=3",
+            "-pix_fmt", "yuv420p", "-g", "5", clip);
+        return clip;
+    }
+
+    [Fact]
+    public async Task ProbeAndStripRunThroughFfmpeg()
+    {
+        using var temp = new TempFolder();
+        var clip = await MakeClip(temp);
+
+        var probe = await MediaTools.ProbeAsync(clip, CancellationToken.None);
+        Assert.Equal((160, 90), (probe.Width, probe.Height));
+        Assert.InRange(probe.Duration, 2.9, 3.1);
+
+        var strip = temp.File("strip.jpg");
+        using (var process = MediaTools.Start("ffmpeg", [.. MediaTools.BackgroundThreads(false), .. Thumbnails.StripArguments(clip, probe.Duration, strip)],
+                   ToolPriority.ForBackgroundWork))
+        {
+            await process.WaitForExitAsync();
+            Assert.Equal(0, process.ExitCode);
+        }
+        var made = await MediaTools.ProbeAsync(strip, CancellationToken.None);
+        Assert.Equal(16 * 320, made.Width);
+        Assert.Equal(180, made.Height);
+
+        await Assert.ThrowsAsync<IOException>(() => MediaTools.ProbeAsync(temp.File("missing.mp4"), CancellationToken.None));
+    }
+
+    [Fact]
+    public void EntriesSurviveARestartFollowCarryAndGoOnClear()
+    {
+        using var temp = new TempFolder();
+        var clip = temp.File("a.mp4");
+        File.WriteAllText(clip, "not really a film");
+        ThumbStore.Configure(temp.File("thumbs"), 2);
+        try
+        {
+            var key = ThumbStore.Key(new FileInfo(clip));
+            ThumbStore.Note(key, new ThumbStore.Info(160, 90, 3.5, false, false));
+            File.WriteAllBytes(ThumbStore.StripPath(key), [1, 2, 3]);
+            ThumbStore.Write(key, 256, [4, 5, 6, 7]);
+
+            ThumbStore.Configure(temp.File("thumbs"), 2);
+            Assert.Equal(3.5, ThumbStore.FindInfo(key)!.Value.Seconds);
+            Assert.NotNull(ThumbStore.FindStrip(key));
+            Assert.StartsWith(ThumbStore.CacheIn(temp.File("thumbs")), ThumbStore.StripPath(key));
+
+            var renamed = temp.File("b.mp4");
+            File.Move(clip, renamed);
+            ThumbStore.Carry(clip, renamed);
+            var moved = ThumbStore.Key(new FileInfo(renamed));
+            Assert.NotEqual(key, moved);
+            Assert.Null(ThumbStore.FindInfo(key));
+            Assert.Equal(160, ThumbStore.FindInfo(moved)!.Value.Width);
+            Assert.NotNull(ThumbStore.FindStrip(moved));
+
+            var size = ThumbStore.SizeBytes();
+            Assert.Equal(size, ThumbStore.Clear());
+            Assert.Equal(0, ThumbStore.SizeBytes());
+            Assert.Null(ThumbStore.FindInfo(moved));
+            Assert.Null(ThumbStore.FindStrip(moved));
+        }
+        finally { ThumbStore.Configure(null, 2); }
+    }
+
+    [Fact]
+    public void KeyChangesWhenTheFileChanges()
+    {
+        using var temp = new TempFolder();
+        var path = temp.File("c.mp4");
+        File.WriteAllText(path, "one");
+        var first = ThumbStore.Key(new FileInfo(path));
+        Assert.Equal(first, ThumbStore.Key(new FileInfo(path)));
+        File.WriteAllText(path, "one and more");
+        Assert.NotEqual(first, ThumbStore.Key(new FileInfo(path)));
+        var later = ThumbStore.Key(new FileInfo(path));
+        File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddHours(-1));
+        Assert.NotEqual(later, ThumbStore.Key(new FileInfo(path)));
+    }
+
+    [Fact]
+    public void MissingToolProgramIsReportedAsAFailure()
+    {
+        using var temp = new TempFolder();
+        var report = temp.File("check.json");
+        // The check first reads the start program's deps file; under the test host that is testhost's, which the
+        // build does not write, so an empty one stands in for it.
+        var deps = Path.Combine(AppContext.BaseDirectory, System.Reflection.Assembly.GetEntryAssembly()!.GetName().Name + ".deps.json");
+        var madeDeps = !File.Exists(deps);
+        if (madeDeps) File.WriteAllText(deps, """{"targets":{}}""");
+        try { Assert.Equal(1, PackageFilesCheck.Run(report, installed: false)); }
+        finally { if (madeDeps) File.Delete(deps); }
+        using var result = JsonDocument.Parse(File.ReadAllText(report));
+        Assert.False(result.RootElement.GetProperty("ok").GetBoolean());
+        Assert.Contains("실행 파일", result.RootElement.GetProperty("msg").GetString());
+    }
+}
