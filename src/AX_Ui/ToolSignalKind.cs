@@ -6,4 +6,7 @@ public enum ToolSignalKind
     SettingsChanged = 1,
     RecordingStarted = 2,
     RecordingStopped = 3,
+
+    /// <summary>같은 설치의 도구가 업데이트를 받아 두었거나 「나중에」를 골랐다 · AppUpdate 가 받는다.</summary>
+    UpdateChanged = 10,
 }
