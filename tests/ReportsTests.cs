@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using AX.Stubs;
 
@@ -58,19 +56,11 @@ public sealed class ReportsTests : IDisposable
         Assert.True(ProblemReports.AutoSend);
     }
 
-    static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     [Fact]
     public async Task SendingReturnsTheReceiptAndAPermanentRefusalSaysSo()
     {
-        using var receiver = new ReportReceiverStub(FreePort());
+        using var receiver = new ReportReceiverStub(Loopback.FreePort());
         ProblemReports.Endpoint = receiver.Address;
 
         Assert.Equal("R000001", await ProblemReports.SendAsync(Sample()));

@@ -1,6 +1,4 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using AX.Stubs;
 
 public class ToolsTests
@@ -111,19 +109,11 @@ public class ToolsTests
         finally { ShellNotify.SentForTest = null; }
     }
 
-    static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     [Fact]
     public async Task AxdServerReadsBusyThenDrainsAndQuits()
     {
-        var port = FreePort();
+        var port = Loopback.FreePort();
         Environment.SetEnvironmentVariable("PD_PORT", port.ToString());
         try
         {

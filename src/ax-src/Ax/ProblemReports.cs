@@ -21,7 +21,7 @@ namespace AX
         public static string Folder { get; set; } = Path.Combine(SettingsFolder.Default, "reports");
 
         /// <summary>신고를 받는 곳 — 없으면 보낼 수 없다(보내지 못한 신고로 남는다).</summary>
-        public static Uri Endpoint { get; set; } = ReadEndpoint();
+        public static Uri? Endpoint { get; set; } = ReadEndpoint();
 
         private static string HandledPath => Path.Combine(Folder, "handled.txt");
 
@@ -42,7 +42,7 @@ namespace AX
             }
         }
 
-        private static Uri ReadEndpoint()
+        private static Uri? ReadEndpoint()
         {
             try
             {
