@@ -24,6 +24,7 @@ public static class ThumbStore
     static string _cache = CacheIn(DefaultFolder);
     static long _limit = ExplorerLook.CacheLimitDefault;
     static long _writtenSinceCheck;
+    static bool _pruned;
 
     public static string DefaultFolder => Path.Combine(SettingsFolder.Default, "thumbs");
 
@@ -35,14 +36,19 @@ public static class ThumbStore
 
     static string Cache { get { lock (Gate) return _cache; } }
 
+    // Pruned when the folder or the limit changes, and once a run: settings are read again on every save
     public static void Configure(string? folder, double limitGb)
     {
         var gb = Math.Clamp(double.IsFinite(limitGb) ? limitGb : 2, ExplorerLook.CacheLimitMinGb, ExplorerLook.CacheLimitMaxGb);
+        var cache = CacheIn(folder ?? DefaultFolder);
+        var limit = (long)(gb * 1073741824);
         lock (Gate)
         {
-            _cache = CacheIn(folder ?? DefaultFolder);
-            _limit = (long)(gb * 1073741824);
+            if (_pruned && cache == _cache && limit == _limit) return;
+            _cache = cache;
+            _limit = limit;
             _writtenSinceCheck = 0;
+            _pruned = true;
         }
         _ = Task.Run(Prune);
     }

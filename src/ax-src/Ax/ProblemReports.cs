@@ -37,8 +37,12 @@ namespace AX
             }
             set
             {
-                Directory.CreateDirectory(Folder);
-                File.WriteAllText(AutoSendPath, value.ToString());
+                try
+                {
+                    Directory.CreateDirectory(Folder);
+                    File.WriteAllText(AutoSendPath, value.ToString());
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException) { CrashGuard.Log("report-auto-send", e); }
             }
         }
 
