@@ -14,7 +14,7 @@ public class ToolsTests
         Assert.True(ToolClient.Send(pipe, sent, 3000));
         var message = await got.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(sent, message);
-        Assert.Equal(["/a/one.png", "/b/two.mp4"], message.Paths);
+        Assert.Equal("/a/one.png\n/b/two.mp4", message.Path);
         Assert.False(ToolClient.Send(pipe + "-nobody", ToolMessage.Activate, 200));
         Assert.False(ToolMessage.TryParse("not json", out _));
         Assert.False(ToolMessage.TryParse("""{"path":"x"}""", out _));

@@ -28,9 +28,6 @@ public sealed record ToolMessage {
   /// <summary>파일을 받는 기별 — 경로는 줄바꿈으로 잇는다.</summary>
   public static ToolMessage Send(IReadOnlyList<string> paths) => new("open", string.Join('\n', paths));
 
-  /// <summary>Send 가 보낸 경로들.</summary>
-  public IReadOnlyList<string> Paths => (Path ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries);
-
   static readonly JsonSerializerOptions Options = new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
   public override string ToString() => JsonSerializer.Serialize(new Line(Cmd, Path, Action, Note, Frame), Options);
