@@ -46,7 +46,16 @@ public static class AppUpdate
     static void Set(UpdateStatus status)
     {
         lock (Gate) _status = status;
-        StatusChanged?.Invoke();
+        var handler = StatusChanged;
+        if (handler != null) OnUi(handler);
+    }
+
+    // 받는 쪽(UpdateIndicator, UpdateButton)은 창을 만지므로 앱의 UI 스레드에서 알린다
+    static void OnUi(Action handler)
+    {
+        var dispatcher = Application.Current?.Dispatcher;
+        if (dispatcher == null || dispatcher.CheckAccess()) handler();
+        else dispatcher.BeginInvoke(handler);
     }
 
     /// <summary>새 판을 찾고, 있으면 받아 둔다. 찾는 중이거나 받아 둔 뒤, 또는 최근에 찾았으면 다시 찾지 않는다.</summary>

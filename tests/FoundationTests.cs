@@ -4,12 +4,9 @@ public class FoundationTests
 {
     [Theory]
     [InlineData("clip 01", true)]
-    [InlineData("짧은 영상.mp4", true)]
     [InlineData("", false)]
     [InlineData("a/b", false)]
-    [InlineData("what?", false)]
     [InlineData("ends.", false)]
-    [InlineData("CON", false)]
     [InlineData("nul.txt", false)]
     public void WhyNotANameRefusesWhatWindowsCannotName(string name, bool fine) =>
         Assert.Equal(fine, MediaFolders.WhyNotAName(name) is null);

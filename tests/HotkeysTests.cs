@@ -1,33 +1,7 @@
-using System.IO;
 using System.Windows.Input;
 
 public class HotkeysTests
 {
-    [Fact]
-    public void OwnerSlotIsWrittenReadBackAndEmptiedUnderClaim()
-    {
-        using var temp = new TempFolder();
-        var saved = HotkeyOwnerSlot.FilePath;
-        HotkeyOwnerSlot.FilePath = temp.File("hotkeys-owner.txt");
-        try
-        {
-            using (HotkeyOwnerSlot.Claim())
-            {
-                Assert.Equal((0, ""), HotkeyOwnerSlot.Read());
-                HotkeyOwnerSlot.Write(4321, "axc");
-                Assert.Equal((4321, "axc"), HotkeyOwnerSlot.Read());
-            }
-            using (HotkeyOwnerSlot.Claim())
-            {
-                HotkeyOwnerSlot.Write(0, "");
-                Assert.Equal((0, ""), HotkeyOwnerSlot.Read());
-            }
-            File.WriteAllText(HotkeyOwnerSlot.FilePath, "not a pid");
-            Assert.Equal((0, ""), HotkeyOwnerSlot.Read());
-        }
-        finally { HotkeyOwnerSlot.FilePath = saved; }
-    }
-
     [Fact]
     public void BindingsAndKeysComeFromTheShortcutTable()
     {

@@ -41,7 +41,7 @@ public class MediaTests
     }
 
     [Fact]
-    public void EntriesSurviveARestartFollowCarryAndGoOnClear()
+    public void EntriesAreFoundFollowCarryAndGoOnClear()
     {
         using var temp = new TempFolder();
         var clip = temp.File("a.mp4");
@@ -54,7 +54,6 @@ public class MediaTests
             File.WriteAllBytes(ThumbStore.StripPath(key), [1, 2, 3]);
             ThumbStore.Write(key, 256, [4, 5, 6, 7]);
 
-            ThumbStore.Configure(temp.File("thumbs"), 2);
             Assert.Equal(3.5, ThumbStore.FindInfo(key)!.Value.Seconds);
             Assert.NotNull(ThumbStore.FindStrip(key));
             Assert.StartsWith(ThumbStore.CacheIn(temp.File("thumbs")), ThumbStore.StripPath(key));

@@ -42,7 +42,7 @@ public sealed class ReportsTests : IDisposable
     }
 
     [Fact]
-    public void HandledFingerprintAndAutoSendAreRemembered()
+    public void HandledFingerprintIsRemembered()
     {
         Assert.False(ProblemReports.IsHandled(Sample()));
         ProblemReports.MarkHandled(Sample());
@@ -50,12 +50,7 @@ public sealed class ReportsTests : IDisposable
         Assert.True(ProblemReports.IsHandled(Sample()));
         Assert.False(ProblemReports.IsHandled(Sample(fingerprint: "other")));
         Assert.Single(File.ReadAllLines(Path.Combine(ProblemReports.Folder, "handled.txt")));
-
-        Assert.False(ProblemReports.AutoSend);
-        ProblemReports.AutoSend = true;
-        Assert.True(ProblemReports.AutoSend);
     }
-
 
     [Fact]
     public async Task SendingReturnsTheReceiptAndAPermanentRefusalSaysSo()

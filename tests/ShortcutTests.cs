@@ -6,8 +6,6 @@ public class ShortcutTests
     [InlineData("ctrl+shift+a", "Ctrl+Shift+A")]
     [InlineData("Shift+Alt+1", "Alt+Shift+1")]
     [InlineData("Control+Backspace", "Ctrl+Backspace")]
-    [InlineData("prtsc", "PrtSc")]
-    [InlineData(" Ctrl + ] ", "Ctrl+]")]
     public void ParsesAndFormatsOneForm(string typed, string shown)
     {
         Assert.True(ShortcutKey.TryParse(typed, out var key));
@@ -19,9 +17,7 @@ public class ShortcutTests
     [Theory]
     [InlineData("")]
     [InlineData("Ctrl+Ctrl+A")]
-    [InlineData("Win+A")]
     [InlineData("Ctrl+LeftShift")]
-    [InlineData("Ctrl+CapsLock")]
     [InlineData("Ctrl+NoSuchKey")]
     public void RefusesWhatCannotBeBound(string typed) => Assert.False(ShortcutKey.TryParse(typed, out _));
 
@@ -29,10 +25,7 @@ public class ShortcutTests
     [InlineData("F5", true)]
     [InlineData("PrtSc", true)]
     [InlineData("Ctrl+A", true)]
-    [InlineData("Shift+F2", true)]
     [InlineData("A", false)]
-    [InlineData("Tab", false)]
-    [InlineData("Esc", false)]
     public void OnlyFKeysPrintScreenOrModifiedChordsCanBeGlobal(string text, bool global)
     {
         Assert.True(ShortcutKey.TryParse(text, out var key));

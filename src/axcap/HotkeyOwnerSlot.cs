@@ -9,8 +9,8 @@ public static class HotkeyOwnerSlot {
   /// <summary>키 주인이 기별을 듣는 파이프.</summary>
   public static string PipeName => $"EVRARO.hotkeys{ToolScope.Suffix}.{ToolClient.SessionId}";
 
-  /// <summary>자리를 적는 파일 — 설치마다 하나.</summary>
-  internal static string FilePath { get; set; } = Path.Combine(SettingsFolder.Default, $"hotkeys-owner{AxPackage.Suffix}.txt");
+  /// <summary>자리를 적는 파일 — 설치마다 하나, 지울 때 함께 치우는 busy 폴더에.</summary>
+  static string FilePath { get; } = Path.Combine(SettingsFolder.Default, "busy", $"hotkeys-owner{AxPackage.Suffix}.txt");
 
   /// <summary>자리를 읽고 쓰는 동안 다른 도구를 막는다.</summary>
   public static IDisposable Claim() {
