@@ -147,6 +147,13 @@ public static class AppUpdate
         return true;
     }
 
+    /// <summary>업데이트한 판이 다시 떴다 — Install 이 남긴 표시를 지운다.</summary>
+    public static void Finished()
+    {
+        try { File.Delete(UnfinishedPath); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { CrashGuard.Log("update-finished", ex); }
+    }
+
     /// <summary>받아 둔 판을 설치한다 — 이 도구가 끝나기를 기다려 Velopack 이 바꾸고 다시 띄운다.</summary>
     public static void Install()
     {

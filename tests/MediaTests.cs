@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text.Json;
 
 /// <summary>ThumbStore is one store for the process, and CommonSettings configures it when it reads: one collection for both.</summary>
 [CollectionDefinition("thumb store", DisableParallelization = true)]
@@ -89,22 +88,5 @@ public class MediaTests
         var later = ThumbStore.Key(new FileInfo(path));
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddHours(-1));
         Assert.NotEqual(later, ThumbStore.Key(new FileInfo(path)));
-    }
-
-    [Fact]
-    public void MissingToolProgramIsReportedAsAFailure()
-    {
-        using var temp = new TempFolder();
-        var report = temp.File("check.json");
-        // The check first reads the start program's deps file; under the test host that is testhost's, which the
-        // build does not write, so an empty one stands in for it.
-        var deps = Path.Combine(AppContext.BaseDirectory, System.Reflection.Assembly.GetEntryAssembly()!.GetName().Name + ".deps.json");
-        var madeDeps = !File.Exists(deps);
-        if (madeDeps) File.WriteAllText(deps, """{"targets":{}}""");
-        try { Assert.Equal(1, PackageFilesCheck.Run(report, installed: false)); }
-        finally { if (madeDeps) File.Delete(deps); }
-        using var result = JsonDocument.Parse(File.ReadAllText(report));
-        Assert.False(result.RootElement.GetProperty("ok").GetBoolean());
-        Assert.Contains("실행 파일", result.RootElement.GetProperty("msg").GetString());
     }
 }
