@@ -86,4 +86,23 @@ public class SettingsBookTests
         Assert.Null(SettingsBook<ShotSettings.State>.ParseFrame("1 2 -3 4"));
         Assert.Null(SettingsBook<ShotSettings.State>.ParseFrame(null));
     }
+
+    [Fact]
+    public void RecordingOptionsAndCursorAreKeptInAxcJsonAndNvidiaDefaultsTurnTheCursorOff()
+    {
+        using var temp = new TempFolder();
+        var recorder = new RecorderSettings(temp.Path);
+        recorder.SetRecording(new RecordingOptions(Codec: "hevc", Fps: 30, MicDevice: "mic-1"));
+        recorder.SetCaptureCursor(true);
+
+        var again = new RecorderSettings(temp.Path);
+        Assert.Equal(new RecordingOptions(Codec: "hevc", Fps: 30, MicDevice: "mic-1"), again.Recording);
+        Assert.True(again.CaptureCursor);
+        Assert.True(File.Exists(temp.File(RecorderSettings.FileName)));
+
+        again.RestoreNvidiaDefaults();
+        var restored = new RecorderSettings(temp.Path);
+        Assert.Equal(new RecordingOptions(), restored.Recording);
+        Assert.False(restored.CaptureCursor);
+    }
 }

@@ -37,6 +37,8 @@ public partial class MainWindow : Window
         _menus = new ToolMenuBar(this, MenuBar, Burger) { ShortcutText = id => Common.ShortcutFor(id) };
         _menus.Build(BuildMenus);
         MenuSlot.SizeChanged += (_, _) => _menus.Fit(MenuSlot.ActualWidth);
+        InitExplorer();
+        InitPanels();
 
         Relay = new HotkeyRelay("axi", () => Common.Shortcuts, OnHotkey, () => Common.ForceHotkeys);
         _pipe = new PipeListener(ToolClient.PipeOf("axi"), message => Dispatcher.BeginInvoke(() => OnToolMessage(message)));
@@ -72,6 +74,8 @@ public partial class MainWindow : Window
 
     IEnumerable<MenuItem> BuildMenus(bool accessKeys)
     {
+        yield return CaptureMenu(accessKeys);
+        yield return LayoutMenu(accessKeys);
         var tools = ToolMenuBar.Top("도구", accessKeys);
         _menus.Add(tools, "설정", () => OpenSettings());
         _menus.Add(tools, "개발자에게 보내기", () => ProblemReporter.ShowManual(this));
@@ -92,9 +96,10 @@ public partial class MainWindow : Window
         WindowHelpers.BringToFront(_settings);
     }
 
-    /// <summary>전역 단축키가 눌렸다.</summary>
+    /// <summary>전역 단축키가 눌렸다 — 화면 찍기.</summary>
     void OnHotkey(string id)
     {
+        if (id == "shot.capture") Capture(Shot.Pick);
     }
 
     /// <summary>다른 도구의 기별 — activate 는 창을 앞으로(보낸 창의 자리에), open 은 그 파일까지 건넨다.</summary>
@@ -106,10 +111,8 @@ public partial class MainWindow : Window
         if (message.Cmd == "open" && message.Path is { } paths) Open(paths.Split('\n', StringSplitOptions.RemoveEmptyEntries));
     }
 
-    /// <summary>받은 파일을 본문에 보인다.</summary>
-    void Open(IReadOnlyList<string> paths)
-    {
-    }
+    /// <summary>받은 파일 가운데 첫 그림을 가운데에 보인다.</summary>
+    void Open(IReadOnlyList<string> paths) => Show(paths.FirstOrDefault(path => ToolSend.KindOf(path) == ToolSend.Image) ?? paths[0]);
 
     /// <summary>모든 도구에 오는 기별 — 공용 설정이 바뀌면 다시 읽고 단축키를 다시 걸고, 녹화가 시작 · 끝나면 설정 창에 알린다.</summary>
     nint OnWindowMessage(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
