@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
+using System.Xml.Linq;
 
 [Collection("thumb store")]
 public class SettingsTests
@@ -116,6 +118,18 @@ public class SettingsTests
         Assert.Equal(0, EncodingProfile.Bitrate(60, 0, 1080));
         Assert.Equal("48 kHz · 스테레오 · 192 kbps", EncodingProfile.AudioLabel(new RecordingOptions()));
         Assert.Equal("44.1 kHz · 모노 · 128 kbps", EncodingProfile.AudioLabel(new RecordingOptions() with { SampleRate = 44100, Channels = 1, AudioKbps = 128 }));
+    }
+
+    [Fact]
+    public void SettingsWindowOffersOnlyValuesTheSettingsKeep()
+    {
+        var xaml = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "../../../../src/app/Settings/SettingsWindow.xaml"));
+        XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+        IEnumerable<XElement> Items(string name) => xaml.Descendants().Single(e => (string?)e.Attribute(x + "Name") == name).Elements();
+
+        Assert.Equal(EncodingProfile.AudioKbpsChoices.Select(kbps => $"{kbps} kbps"), Items("AudioKbpsChoice").Select(item => (string?)item.Attribute("Content")));
+        Assert.All(Items("ThumbLimitChoice"), item =>
+            Assert.InRange(double.Parse((string)item.Attribute("Tag")!, CultureInfo.InvariantCulture), ExplorerLook.CacheLimitMinGb, ExplorerLook.CacheLimitMaxGb));
     }
 
     [Fact]

@@ -48,6 +48,8 @@ public class ToolsTests
         var single = AxPackage.Of("EVRARO.AXI", "/nowhere/EVRARO.AXI");
         Assert.Equal(["axi"], single.Tools);
         Assert.Equal("axi.exe", single.MainExe);
+        Assert.Equal($"EVRARO.axi.AXI.{ToolClient.SessionId}", ToolClient.PipeOf("axi", single.InstallSuffix));
+        Assert.Equal($"EVRARO.axi.{ToolClient.SessionId}", ToolClient.PipeOf("axi"));
         Assert.Equal(["axc", "axe", "axp", "axd"], AxPackage.ToolsToClean([single]));
         Assert.Empty(AxPackage.ToolsToClean([AxPackage.Of("EVRARO", "/elsewhere/EVRARO")]));
     }

@@ -26,7 +26,7 @@ public sealed class AxPackage
     public static string InstallRoot => Current.Root;
 
     /// <summary>이 설치의 파일 이름 꼬리 — 묶음은 "", 도구 하나짜리는 ".AXI" 처럼.</summary>
-    public static string Suffix => Current.PackId.Length > BundleId.Length ? Current.PackId[BundleId.Length..] : "";
+    public static string Suffix => Current.InstallSuffix;
 
     public string PackId { get; }
 
@@ -39,6 +39,9 @@ public sealed class AxPackage
     public string MainExe { get; }
 
     public IReadOnlyList<string> Tools { get; }
+
+    /// <summary>이 꾸러미의 꼬리 — 그 설치의 파일 이름과 파이프 이름에 붙는다.</summary>
+    public string InstallSuffix => PackId.Length > BundleId.Length ? PackId[BundleId.Length..] : "";
 
     private static string InstallsFolder => Path.Combine(SettingsFolder.Default, "installs");
 

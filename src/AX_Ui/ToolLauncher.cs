@@ -14,7 +14,8 @@ public static class ToolLauncher
     {
         var tool = ToolTable.Find(id);
         if (tool is null) return false;
-        if (ToolState.IsRunning(tool.Id) && await Task.Run(() => ToolClient.SendTo(tool.Id, message, 1500))) return true;
+        var pipe = ToolTable.PipeOf(tool);
+        if (ToolState.IsRunning(tool.Id) && await Task.Run(() => ToolClient.Send(pipe, message, 1500))) return true;
         var exe = ToolTable.ExePath(tool);
         if (!File.Exists(exe)) return false;
         using (var started = Process.Start(new ProcessStartInfo(exe, arguments ?? "") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) }))
@@ -22,7 +23,7 @@ public static class ToolLauncher
         var clock = Stopwatch.StartNew();
         while (clock.Elapsed < StartWait)
         {
-            if (await Task.Run(() => ToolClient.SendTo(tool.Id, message, 500))) return true;
+            if (await Task.Run(() => ToolClient.Send(pipe, message, 500))) return true;
             await Task.Delay(250);
         }
         // 떴지만 기별을 듣지 않았다 · 창은 제 자리에 열린다

@@ -28,11 +28,15 @@ public static class ToolTable
     public static bool Available(string id) => Find(id) is { } tool && File.Exists(ExePath(tool));
 
     /// <summary>도구의 실행 파일 · 이 설치의 도구면 이 폴더, 아니면 그 도구를 가진 다른 설치의 current 폴더.</summary>
-    public static string ExePath(ToolInfo tool)
-    {
-        var own = Path.Combine(Folder, tool.Id + ".exe");
-        if (File.Exists(own) || FindOwn(tool.Id) is not null) return own;
-        var other = AxPackage.OtherInstalls().FirstOrDefault(p => p.Tools.Contains(tool.Id, System.StringComparer.OrdinalIgnoreCase));
-        return other is null ? own : Path.Combine(other.Root, "current", tool.Id + ".exe");
-    }
+    public static string ExePath(ToolInfo tool) =>
+        OtherOwner(tool) is { } other ? Path.Combine(other.Root, "current", tool.Id + ".exe") : Path.Combine(Folder, tool.Id + ".exe");
+
+    /// <summary>도구가 기별을 듣는 파이프 · 다른 설치의 도구면 그 설치의 꼬리를 붙인 이름.</summary>
+    public static string PipeOf(ToolInfo tool) => ToolClient.PipeOf(tool.Id, OtherOwner(tool)?.InstallSuffix);
+
+    /// <summary>도구를 가진 다른 설치 · 이 설치의 도구거나 어느 설치에도 없으면 null.</summary>
+    private static AxPackage? OtherOwner(ToolInfo tool) =>
+        File.Exists(Path.Combine(Folder, tool.Id + ".exe")) || FindOwn(tool.Id) is not null
+            ? null
+            : AxPackage.OtherInstalls().FirstOrDefault(p => p.Tools.Contains(tool.Id, System.StringComparer.OrdinalIgnoreCase));
 }

@@ -10,8 +10,8 @@ public static class ToolClient {
   /// <summary>이 프로세스의 Windows 세션 — 다른 사용자 세션의 도구와 섞이지 않게 파이프 이름에 붙는다.</summary>
   public static int SessionId { get; } = Process.GetCurrentProcess().SessionId;
 
-  /// <summary>도구가 기별을 듣는 파이프.</summary>
-  public static string PipeOf(string toolId) => $"EVRARO.{toolId.ToLowerInvariant()}{ToolScope.Suffix}.{SessionId}";
+  /// <summary>도구가 기별을 듣는 파이프 — suffix 가 없으면 이 설치의 꼬리.</summary>
+  public static string PipeOf(string toolId, string? suffix = null) => $"EVRARO.{toolId.ToLowerInvariant()}{suffix ?? ToolScope.Suffix}.{SessionId}";
 
   /// <summary>보냈으면 참 — 듣는 쪽이 없거나 시간 안에 닿지 않으면 거짓.</summary>
   public static bool Send(string pipe, ToolMessage message, int timeoutMs) {

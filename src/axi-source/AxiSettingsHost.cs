@@ -1,5 +1,7 @@
 using System.IO;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using Microsoft.Win32;
 
 namespace AX;
@@ -8,7 +10,6 @@ namespace AX;
 public sealed class AxiSettingsHost : ISettingsHost
 {
     readonly MainWindow _window;
-    readonly RecorderSettings _recorder = new();
 
     public AxiSettingsHost(MainWindow window) => _window = window;
 
@@ -63,15 +64,18 @@ public sealed class AxiSettingsHost : ISettingsHost
         return null;
     }
 
-    public RecordingOptions SavedRecording => _recorder.Recording;
+    /// <summary>녹화기(axc)도 axc.json 을 적으니 쓸 때마다 새로 읽는다.</summary>
+    static RecorderSettings Recorder => new();
 
-    public void SaveRecording(RecordingOptions value) => _recorder.SetRecording(value);
+    public RecordingOptions SavedRecording => Recorder.Recording;
 
-    public bool CaptureCursor => _recorder.CaptureCursor;
+    public void SaveRecording(RecordingOptions value) => Recorder.SetRecording(value);
 
-    public void SetCaptureCursor(bool enabled) => _recorder.SetCaptureCursor(enabled);
+    public bool CaptureCursor => Recorder.CaptureCursor;
 
-    public void RestoreNvidiaDefaults() => _recorder.RestoreNvidiaDefaults();
+    public void SetCaptureCursor(bool enabled) => Recorder.SetCaptureCursor(enabled);
+
+    public void RestoreNvidiaDefaults() => Recorder.RestoreNvidiaDefaults();
 
     /// <summary>주 모니터의 픽셀 크기.</summary>
     public ScreenRegion CaptureRegion => System.Windows.Forms.Screen.PrimaryScreen?.Bounds is { } screen
@@ -83,4 +87,32 @@ public sealed class AxiSettingsHost : ISettingsHost
     public bool IsBusy => AppBusy.Any;
 
     public bool IsClosing => _window.IsClosing;
+
+    public IReadOnlyCollection<SettingsPage> Pages => [SettingsPage.Shortcuts, SettingsPage.Tool, SettingsPage.Storage, SettingsPage.Recording, SettingsPage.Devices, SettingsPage.Thumbs, SettingsPage.About];
+
+    public string ToolPageTitle => "캡처";
+
+    /// <summary>axi 의 페이지 — 캡처 폴더와 그 폴더를 바꾸는 단추. 바꾸면 탐색기의 나무를 새 폴더로 다시 세운다.</summary>
+    public FrameworkElement? BuildToolPage()
+    {
+        var folder = new TextBlock { Text = _window.Common.ShotDirectory, TextWrapping = TextWrapping.Wrap };
+        var refused = new TextBlock { Foreground = Brushes.IndianRed, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
+        var choose = new Button { Content = "폴더 바꾸기…", MinWidth = 90, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 6) };
+        choose.Click += (_, _) =>
+        {
+            var dialog = new OpenFolderDialog { Title = "캡처 폴더", InitialDirectory = _window.Common.ShotDirectory };
+            if (dialog.ShowDialog(Window.GetWindow(choose)) != true) return;
+            try { _window.Common.SetShotDirectory(dialog.FolderName); }
+            catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException)
+            {
+                refused.Text = $"그 폴더에는 쓸 수 없습니다 · {ex.Message}";
+                return;
+            }
+            refused.Text = "";
+            folder.Text = _window.Common.ShotDirectory;
+            _window.LoadFolders();
+        };
+        var head = new TextBlock { Text = "캡처 폴더", FontWeight = FontWeights.SemiBold, Foreground = Brushes.Gray, Margin = new Thickness(0, 0, 0, 4) };
+        return new StackPanel { Children = { head, choose, folder, refused } };
+    }
 }

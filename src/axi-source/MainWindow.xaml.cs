@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
@@ -19,7 +20,7 @@ public partial class MainWindow : Window
     public MainWindow(IReadOnlyList<string> paths)
     {
         InitializeComponent();
-        Common = new CommonSettings();
+        Common = ReadCommon();
         _host = new AxiSettingsHost(this);
         TitleBarTheme.Apply(this);
         if (_shot.ShotBounds is { } frame && SessionFrame.IsUsable(frame)) SessionFrame.Apply(this, frame);
@@ -62,6 +63,15 @@ public partial class MainWindow : Window
 
     /// <summary>공용 설정 — 다른 도구가 바꿨다고 알리면 다시 읽는다.</summary>
     public CommonSettings Common { get; private set; }
+
+    /// <summary>공용 설정을 읽는다 — 쓸 수 없는 출력 폴더는 이번 실행만 기본 폴더로(저장된 값은 그대로).</summary>
+    static CommonSettings ReadCommon()
+    {
+        var common = new CommonSettings();
+        try { common.EnsureOutputDirectory(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { CrashGuard.Log("output-folder", ex); }
+        return common;
+    }
 
     /// <summary>전역 단축키를 맡는 중계.</summary>
     internal HotkeyRelay Relay { get; }
@@ -114,7 +124,7 @@ public partial class MainWindow : Window
     /// <summary>받은 파일 가운데 첫 그림을 가운데에 보인다.</summary>
     void Open(IReadOnlyList<string> paths) => Show(paths.FirstOrDefault(path => ToolSend.KindOf(path) == ToolSend.Image) ?? paths[0]);
 
-    /// <summary>모든 도구에 오는 기별 — 공용 설정이 바뀌면 다시 읽고 단축키를 다시 걸고, 녹화가 시작 · 끝나면 설정 창에 알린다.</summary>
+    /// <summary>모든 도구에 오는 기별 — 공용 설정이 바뀌면 다시 읽고 단축키를 다시 걸고(캡처 폴더가 바뀌었으면 나무도), 녹화가 시작 · 끝나면 설정 창에 알린다.</summary>
     nint OnWindowMessage(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
     {
         if (msg != ToolSignal.Message) return 0;
@@ -123,8 +133,11 @@ public partial class MainWindow : Window
             case ToolSignalKind.SettingsChanged:
                 Dispatcher.BeginInvoke(() =>
                 {
-                    Common = new CommonSettings();
+                    var shots = Common.ShotDirectory;
+                    Common = ReadCommon();
                     Relay.Reload();
+                    SettingsWindow.NotifyState();
+                    if (!string.Equals(shots, Common.ShotDirectory, StringComparison.OrdinalIgnoreCase)) LoadFolders();
                 });
                 break;
             case ToolSignalKind.RecordingStarted or ToolSignalKind.RecordingStopped:

@@ -15,7 +15,9 @@ public static class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        // 받아 둔 업데이트는 시작할 때 저절로 깔지 않는다 — 언제 깔지는 사용자가 고른다(AppUpdate · 업데이트 창)
         VelopackApp.Build()
+            .SetAutoApplyOnStartup(false)
             .OnAfterInstallFastCallback(_ =>
             {
                 AxPackage.Record();

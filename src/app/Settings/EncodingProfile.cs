@@ -17,7 +17,7 @@ public static class EncodingProfile
 
     public static readonly int[] SampleRates = [44100, 48000];
 
-    public static readonly int[] AudioKbpsChoices = [128, 160, 192, 256, 320];
+    public static readonly int[] AudioKbpsChoices = [128, 192, 256, 320];
 
     /// <summary>
     /// The video bitrate in BITS per second: the reference megabits for 1080p scaled by the
