@@ -588,6 +588,7 @@ public partial class AxToolbar : UserControl
 
     private void OnHostKeyDown(object sender, KeyEventArgs e)
     {
+        if (_playerOnly) return;        // 플레이어 전용 창은 도구 단축키로도 다른 도구를 열지 않는다
         // 보내기 붙은 단축키가 먼저다
         foreach (var (key, toolId) in SendKeys)
             if (Shown(toolId) && Matches(key, e))
