@@ -119,7 +119,7 @@ public sealed class SendPanes
         }
 
         var pane = PaneOf(source);
-        if (pane == _active)
+        if (pane == null || pane == _active)
         {
             return;
         }
