@@ -14,6 +14,7 @@ public class SettingsBookTests
         first.SetShotStepSize(50);
         first.SetPick("fill", "#123456");
         first.SetShotInspectorOpen(false);
+        first.SetShotColorDockClosed(true);
 
         var again = new ShotSettings(temp.Path);
         Assert.False(again.FirstRun);
@@ -23,6 +24,7 @@ public class SettingsBookTests
         Assert.Equal(50, again.ShotStepSize);
         Assert.Equal("#123456", again.Pick("fill"));
         Assert.False(again.ShotInspectorOpen);
+        Assert.True(again.ShotColorDockClosed);
         Assert.Empty(Directory.GetFiles(temp.Path, "*.tmp"));
     }
 

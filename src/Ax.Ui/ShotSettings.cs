@@ -193,6 +193,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
             ShotInspectorOpen = Flag(saved, "shotInspectorOpen", true),
             ShotInspectorWidth = Number(saved, "shotInspectorWidth") is > 0 and var insW ? insW : null,
             ShotLayersHeight = Number(saved, "shotLayersHeight") is > 0 and var layH ? layH : null,
+            ShotColorDockClosed = Flag(saved, "shotColorDockClosed", false),
             ShotStepSize = Number(saved, "shotStepSize") is >= StepSizeMin and <= StepSizeMax and var reach ? reach : null,
             ShotStrokeWidth = StrokeIn(Number(saved, "shotStrokeWidth")),
             ShotHighlighterWidth = StrokeIn(Number(saved, "shotHighlighterWidth")),
@@ -219,6 +220,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
             ["shotTopmost"] = state.ShotTopmost.ToString(),
             ["shotSideOpen"] = state.ShotSideOpen.ToString(),
             ["shotInspectorOpen"] = state.ShotInspectorOpen.ToString(),
+            ["shotColorDockClosed"] = state.ShotColorDockClosed.ToString(),
             ["shotDelay"] = state.ShotDelay.ToString(CultureInfo.InvariantCulture),
         };
         if (state.ShotBoard is { } board) d["shotBoard"] = SettingsFolder.ToStored(board);
