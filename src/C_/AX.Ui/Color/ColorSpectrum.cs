@@ -170,11 +170,20 @@ public static class ColorSpectrum
             box.TextChanged += (_, _) => FromBoxes();
         }
 
-        drop.Click += (_, _) => ScreenColor.Pick(card, picked =>
+        drop.Click += (_, _) =>
         {
-            (h, s, v) = Palette.ToHsv(Palette.ToColor(picked));
-            Apply();
-        }, _ => { });
+            (double, double, double) before = (h, s, v);
+            ScreenColor.Pick(card, picked =>
+            {
+                (h, s, v) = Palette.ToHsv(Palette.ToColor(picked));
+                Apply();
+            }, picked =>
+            {
+                if (picked != null) return;
+                (h, s, v) = before;     // 취소 - 스포이트가 움직이기 전 색으로 돌아간다
+                Apply();
+            });
+        };
 
         root.Children.Add(pad);
 
