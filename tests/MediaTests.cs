@@ -39,6 +39,27 @@ public class MediaTests
         await Assert.ThrowsAsync<IOException>(() => MediaTools.ProbeAsync(temp.File("missing.mp4"), CancellationToken.None));
     }
 
+    [Fact, System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    public async Task AFrameRunThatNeverEndsIsKilledAtItsTimeLimit()
+    {
+        using var temp = new TempFolder();
+        var clip = await MakeClip(temp);
+        var bin = Directory.CreateDirectory(temp.File("bin")).FullName;
+        var stalled = Path.Combine(bin, "ffmpeg");
+        File.WriteAllText(stalled, "#!/bin/sh\nexec sleep 120\n");     // never writes, never closes its output
+        File.SetUnixFileMode(stalled, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            // ThumbDecode's public face hands out WPF bitmaps, which do not load here: the frame is read below them
+            var frame = typeof(ThumbDecode).GetMethod("VideoFrame", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+            var made = await Task.Run(() => ((byte[]?, int, int))frame.Invoke(null, [clip, 256])!).WaitAsync(TimeSpan.FromSeconds(60));
+            Assert.Equal((null, 160, 90), made);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
     [Fact]
     public void EntriesAreFoundFollowCarryAndGoOnClear()
     {

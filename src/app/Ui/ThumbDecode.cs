@@ -53,8 +53,9 @@ public static class ThumbDecode
             "-frames:v", "1", "-vf", $"scale='min({stage},iw)':-2", "-f", "image2pipe", "-c:v", "mjpeg", "-q:v", "3", "-"], ToolPriority.ForBackgroundWork);
         _ = process.StandardError.ReadToEndAsync();
         using var frame = new MemoryStream();
-        process.StandardOutput.BaseStream.CopyTo(frame);
+        var copy = process.StandardOutput.BaseStream.CopyToAsync(frame);
         if (!process.WaitForExit(30000)) MediaTools.Kill(process);
+        copy.GetAwaiter().GetResult();
         return (process.HasExited && process.ExitCode == 0 && frame.Length > 0 ? frame.ToArray() : null, probe.Width, probe.Height);
     }
 
