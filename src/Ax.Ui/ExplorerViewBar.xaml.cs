@@ -55,7 +55,7 @@ public partial class ExplorerViewBar : UserControl
             left = LeftLabel.DesiredSize.Width + LeftGap;
         }
         Size.Width = Math.Clamp(remaining - left, SizeNarrow, SizeWide);
-        Size.Visibility = remaining < SizeNarrow ? Visibility.Collapsed : Visibility.Visible;
+        Size.Visibility = remaining - left < SizeNarrow ? Visibility.Collapsed : Visibility.Visible;
         return base.MeasureOverride(constraint);
     }
 

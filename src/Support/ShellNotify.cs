@@ -29,11 +29,11 @@ static class ShellNotify
         lock (Gate) Pending.Add((shellEvent, path));
     }
 
-    /// Hands every pending event to the shell once, then starts a new batch.
+    /// Hands every pending event to the shell once, in the order of its last noting, then starts a new batch.
     public static void Flush()
     {
         List<(int Event, string Path)> batch;
-        lock (Gate) { batch = Pending.Distinct().ToList(); Pending.Clear(); }
+        lock (Gate) { batch = Enumerable.Reverse(Pending).Distinct().Reverse().ToList(); Pending.Clear(); }
         foreach (var (shellEvent, path) in batch) Send(shellEvent, path);
     }
 

@@ -154,7 +154,7 @@ public static class Thumbnails
         lock (StripRuns)
         {
             if (!StripRuns.TryGetValue(key, out run))
-                StripRuns[key] = run = MakeStripAsync(path, key, token);
+                StripRuns[key] = run = MakeStripAsync(path, key, CancellationToken.None);
         }
         try { return await run!.WaitAsync(token).ConfigureAwait(false); }
         catch (OperationCanceledException) { return null; }

@@ -4,6 +4,7 @@ using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace AX
 {
@@ -40,7 +41,8 @@ namespace AX
             EventLogQuery query = new EventLogQuery("Application", PathType.LogName,
                 $"*[System[Provider[{providers}] and TimeCreated[@SystemTime>='{since}']]]");
             string name = Path.GetFileName(exe);
-            string[] pids = { pid.ToString(CultureInfo.InvariantCulture), "0x" + pid.ToString("x", CultureInfo.InvariantCulture) };
+            Regex pids = new Regex($"(?<![0-9a-f])(?:{pid.ToString(CultureInfo.InvariantCulture)}|0x{pid.ToString("x", CultureInfo.InvariantCulture)})(?![0-9a-f])",
+                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             try
             {
                 using EventLogReader reader = new EventLogReader(query);
@@ -49,7 +51,7 @@ namespace AX
                     using (record)
                     {
                         string text = record.FormatDescription() ?? string.Join("\n", record.Properties.Select(p => p.Value?.ToString()));
-                        if (text.IndexOf(name, StringComparison.OrdinalIgnoreCase) < 0 || !pids.Any(p => text.Contains(p, StringComparison.OrdinalIgnoreCase))) continue;
+                        if (text.IndexOf(name, StringComparison.OrdinalIgnoreCase) < 0 || !pids.IsMatch(text)) continue;
                         string summary = text.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0) ?? record.ProviderName;
                         string module = record.Properties.Count > 3 ? record.Properties[3].Value?.ToString() : null;
                         found.Add(new Found(record.Id, record.TimeCreated?.ToUniversalTime() ?? started, text, summary,

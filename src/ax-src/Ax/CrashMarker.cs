@@ -84,7 +84,8 @@ namespace AX
                 using Process process = Process.GetProcessById(marker.Pid);
                 return !process.HasExited && Math.Abs((process.StartTime.ToUniversalTime() - marker.Started).TotalSeconds) < 2;
             }
-            catch (Exception e) when (e is ArgumentException or InvalidOperationException or Win32Exception) { return false; }
+            catch (Win32Exception) { return true; }     // 높은 권한으로 도는 주인은 들여다볼 수 없다 - 아직 살아 있다
+            catch (Exception e) when (e is ArgumentException or InvalidOperationException) { return false; }
         }
 
         /// <summary>거둔 표시를 놓는다 — clean 이면 신고할 것이 없었다.</summary>
