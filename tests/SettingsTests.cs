@@ -123,7 +123,7 @@ public class SettingsTests
     [Fact]
     public void SettingsWindowOffersOnlyValuesTheSettingsKeep()
     {
-        var xaml = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "../../../../src/app/Settings/SettingsWindow.xaml"));
+        var xaml = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "../../../../src/AX/SettingsWindow.xaml"));
         XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
         IEnumerable<XElement> Items(string name) => xaml.Descendants().Single(e => (string?)e.Attribute(x + "Name") == name).Elements();
 

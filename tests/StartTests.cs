@@ -19,7 +19,7 @@ public class StartTests
     [Fact]
     public void EveryResourceKeyTheSourcesLookUpIsDefined()
     {
-        var theme = Keys("x:Key=\"([^\"]+)\"", File.ReadAllText(Path.Combine(Src, "axi-source", "Theme.xaml"))).ToHashSet();
+        var theme = Keys("x:Key=\"([^\"]+)\"", File.ReadAllText(Path.Combine(Src, "AX", "Theme.xaml"))).ToHashSet();
         var missing = new List<string>();
         foreach (var file in Directory.EnumerateFiles(Src, "*.*", SearchOption.AllDirectories)
                      .Where(f => f.EndsWith(".cs") || f.EndsWith(".xaml"))

@@ -9,7 +9,7 @@ public sealed class App : Application
     App()
     {
         ShutdownMode = ShutdownMode.OnMainWindowClose;
-        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("pack://application:,,,/axi;component/axi-source/Theme.xaml") });
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("pack://application:,,,/axi;component/AX/Theme.xaml") });
     }
 
     /// <summary>앱을 돌리고 끝난 코드를 돌려준다. 명령줄에 든 파일(스모크 보고파일은 빼고)은 본 창에 건넨다.</summary>
