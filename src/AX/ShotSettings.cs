@@ -12,7 +12,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
 {
     public const string FileName = "axi.json";
 
-    /// <summary>재는 선의 길이 16~120(D-00003) — 가까운 한 칸이 어긋나지 않을 만큼</summary>
+    /// <summary>재는 선의 길이 16~120 — 가까운 한 칸이 어긋나지 않을 만큼</summary>
     public const double StepSizeMin = 16, StepSizeMax = 120;
 
     /// <summary>선·형태·지우개의 두께 1~20 — 굵은 줄을 긋고 곧 눈에 띄게 줄인다</summary>
@@ -21,7 +21,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
     /// <summary>선·형광펜·손 그림 두께가 읽고 적힐 때 닿는 끝</summary>
     public const double BrushMax = 200;
 
-    /// <summary>빨간 타이머가 오르는 길이 — 없음·셋·다섯·열(D-00004)</summary>
+    /// <summary>빨간 타이머가 오르는 길이 — 없음·셋·다섯·열</summary>
     public static readonly int[] Delays = { 0, 3, 5, 10 };
 
     /// <summary>@p folder가 들어오면 그 안의 axi.json을 읽는다. 들어오지 않으면 기본 설정 폴더를 쓴다</summary>
@@ -38,7 +38,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
     /// <summary>찍은 게 남지 않는다</summary>
     public bool ShotNoSave => Current.ShotNoSave;
 
-    /// <summary>⌘↖ 좌표·지름 자(D-00019)</summary>
+    /// <summary>⌘↖ 좌표·지름 자</summary>
     public bool ShotNoPointer => Current.ShotNoPointer;
 
     /// <summary>캔버스 비율에 맞춰 창이 자동으로 알맞은 크기를 취한다</summary>
@@ -69,16 +69,16 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
     public bool ShotMaximized => Current.ShotMaximized;
     public double? ShotSideWidth => Current.ShotSideWidth;
 
-    /// <summary>찍기 창을 손글씨판처럼 연다 — 찍기가 닿는 자리는 같고, 판의 갈피는 「판」으로 둔다(D-00023)</summary>
+    /// <summary>찍기 창을 손글씨판처럼 연다 — 찍기가 닿는 자리는 같고, 판의 갈피는 「판」으로 둔다</summary>
     public bool ShotStartBoard => Current.ShotStartBoard;
 
-    /// <summary>띄우는 찍기 창이 갈 차림을 한 차례 정한 흔적 — 숫자판 안내를 띄우는 사람이 건다(D-00024)</summary>
+    /// <summary>띄우는 찍기 창이 갈 차림을 한 차례 정한 흔적 — 숫자판 안내를 띄우는 사람이 건다</summary>
     public bool ShotTrayTold => Current.ShotTrayTold;
 
-    /// <summary>허브에서 방법으로 나아가는 갈래 — 덮연필과 형태가 한 눈에 나오는 「글씨·형태」가 떠난 뒤의 갈피다(itres-0009)</summary>
+    /// <summary>허브에서 방법으로 나아가는 갈래 — 덮연필과 형태가 한 눈에 나오는 「글씨·형태」가 떠난 뒤의 갈피다</summary>
     public string? ShotTreeView => Current.ShotTreeView;
 
-    /// <summary>보통 찍기 창은 메인과 나란하다 — 맨 위로 올리면 그 창 위로 덮인다(D-00032)</summary>
+    /// <summary>보통 찍기 창은 메인과 나란하다 — 맨 위로 올리면 그 창 위로 덮인다</summary>
     public bool ShotTopmost => Current.ShotTopmost;
 
     /// <summary>연장선·칸수·유사선·기울기를 맨 위 셋 옆에 붙여 적는 쪽은 처음엔 열려 있다</summary>
@@ -104,7 +104,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
     public string? ShotStrokePick => Current.ShotStrokePick;
     public string? ShotFillPick => Current.ShotFillPick;
 
-    /// <summary>「색」 도크의 됫박이 고르는 색 — 요소가 고른 색 · 글자 · 재는 선 수정 자리의 선 · 칠 · 표시 세 줄(it-00040)</summary>
+    /// <summary>「색」 도크의 됫박이 고르는 색 — 요소가 고른 색 · 글자 · 재는 선 수정 자리의 선 · 칠 · 표시 세 줄</summary>
     public string Pick(string kind) => kind switch
     {
         "stroke" => Current.ShotStrokePick,
@@ -127,7 +127,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
         _ => null,
     };
 
-    /// <summary>설정 파일이 아직 없던 첫 실행 — 바탕류 안내(D-00024)가 붙여 쓴다</summary>
+    /// <summary>설정 파일이 아직 없던 첫 실행 — 바탕류 안내가 붙여 쓴다</summary>
     public bool FirstRun { get; }
     public double? ShotStepSize => Current.ShotStepSize;
     public double? ShotStrokeWidth => Current.ShotStrokeWidth;
@@ -148,8 +148,8 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
             ShotNoPointer = Flag(saved, "shotNoPointer", state.ShotNoPointer),
             ShotAutoFrame = Flag(saved, "shotAutoFrame", state.ShotAutoFrame),
         };
-        if (saved.TryGetValue("shotPencilTool", out var sptStored) && sptStored is "pencil" or "brush")
-            state = state with { ShotPencilTool = sptStored };
+        if (saved.TryGetValue("shotPencilTool", out var pencilTool) && pencilTool is "pencil" or "brush")
+            state = state with { ShotPencilTool = pencilTool };
         if (saved.TryGetValue("shotView", out var viewStored) && !string.IsNullOrWhiteSpace(viewStored))
             state = state with { ShotView = viewStored };
         if (saved.TryGetValue("shotTreeView", out var treeStored) && !string.IsNullOrWhiteSpace(treeStored))
@@ -185,20 +185,20 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
         {
             ShotBounds = ToRect(ParseFrame(saved.GetValueOrDefault("shotBounds"))),
             ShotMaximized = Flag(saved, "shotMaximized", false),
-            ShotSideWidth = Number(saved, "shotSideWidth") is > 0 and var sideW ? sideW : null,
+            ShotSideWidth = Number(saved, "shotSideWidth") is > 0 and var sideWidth ? sideWidth : null,
             ShotStartBoard = Flag(saved, "shotStartBoard", false),
             ShotTrayTold = Flag(saved, "shotTrayTold", false),
             ShotTopmost = Flag(saved, "shotTopmost", false),
             ShotSideOpen = Flag(saved, "shotSideOpen", true),
             ShotInspectorOpen = Flag(saved, "shotInspectorOpen", true),
-            ShotInspectorWidth = Number(saved, "shotInspectorWidth") is > 0 and var insW ? insW : null,
-            ShotLayersHeight = Number(saved, "shotLayersHeight") is > 0 and var layH ? layH : null,
+            ShotInspectorWidth = Number(saved, "shotInspectorWidth") is > 0 and var inspectorWidth ? inspectorWidth : null,
+            ShotLayersHeight = Number(saved, "shotLayersHeight") is > 0 and var layersHeight ? layersHeight : null,
             ShotColorDockClosed = Flag(saved, "shotColorDockClosed", false),
             ShotStepSize = Number(saved, "shotStepSize") is >= StepSizeMin and <= StepSizeMax and var reach ? reach : null,
             ShotStrokeWidth = StrokeIn(Number(saved, "shotStrokeWidth")),
             ShotHighlighterWidth = StrokeIn(Number(saved, "shotHighlighterWidth")),
             ShotPencilWidth = StrokeIn(Number(saved, "shotPencilWidth")),
-            ShotSmoothing = Number(saved, "shotSmoothing") is >= 0 and <= 100 and var sm ? (int)Math.Round(sm) : null,
+            ShotSmoothing = Number(saved, "shotSmoothing") is >= 0 and <= 100 and var smoothing ? (int)Math.Round(smoothing) : null,
             ShotDelay = Number(saved, "shotDelay") is { } d && Delays.Contains((int)d) ? (int)d : 0,
         };
     }
@@ -234,7 +234,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
         if (state.ShotForePick is { } fore) d["shotForePick"] = fore;
         if (state.ShotBackPick is { } back) d["shotBackPick"] = back;
         if (state.ShotStrokeSwatches is { } ss) d["shotStrokeSwatches"] = ss;
-        if (state.ShotInkSwatches is { } is_) d["shotInkSwatches"] = is_;
+        if (state.ShotInkSwatches is { } ink) d["shotInkSwatches"] = ink;
         if (state.ShotFillSwatches is { } fs) d["shotFillSwatches"] = fs;
         if (state.ShotRingSwatches is { } rs) d["shotRingSwatches"] = rs;
         if (state.ShotStepInkSwatches is { } sis) d["shotStepInkSwatches"] = sis;
@@ -247,7 +247,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
         if (state.ShotStrokeWidth is { } sw) d["shotStrokeWidth"] = Text(sw);
         if (state.ShotHighlighterWidth is { } hw) d["shotHighlighterWidth"] = Text(hw);
         if (state.ShotPencilWidth is { } pw) d["shotPencilWidth"] = Text(pw);
-        if (state.ShotSmoothing is { } sm2) d["shotSmoothing"] = Text(sm2);
+        if (state.ShotSmoothing is { } smoothing) d["shotSmoothing"] = Text(smoothing);
         return d;
     }
 
@@ -257,13 +257,13 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
 
     public void SetShotAfter(bool copy, bool edit) => Commit(Current with { ShotCopy = copy, ShotEdit = edit });
 
-    /// <summary>보관 대신 프로그램 창에 뿌리는지(D-00002) — 보관된 곳이 따로 있다</summary>
+    /// <summary>보관 대신 프로그램 창에 뿌리는지 — 보관된 곳이 따로 있다</summary>
     public void SetShotToBoard(bool toBoard) => Commit(Current with { ShotToBoard = toBoard });
 
-    /// <summary>그 장만 찍고 남지 않게(D-00009)</summary>
+    /// <summary>그 장만 찍고 남지 않게</summary>
     public void SetShotNoSave(bool noSave) => Commit(Current with { ShotNoSave = noSave });
 
-    /// <summary>⌘↖ 좌표·지름 자(D-00019)</summary>
+    /// <summary>⌘↖ 좌표·지름 자</summary>
     public void SetShotNoPointer(bool noPointer) => Commit(Current with { ShotNoPointer = noPointer });
 
     public void SetShotAutoFrame(bool on)
@@ -278,7 +278,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
         Commit(Current with { ShotView = view });
     }
 
-    /// <summary>마지막 저장 자리를 옮긴다 — 저장창이 저장폴더로 집어 넣어도 공용 틀을 손대진 않는다(T-9)</summary>
+    /// <summary>마지막 저장 자리를 옮긴다 — 저장창이 저장폴더로 집어 넣어도 공용 틀을 손대진 않는다</summary>
     public void SetShotBoard(string? path)
     {
         var full = path == null ? null : Path.GetFullPath(path);
@@ -286,7 +286,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
         Commit(Current with { ShotBoard = full });
     }
 
-    /// <summary>찍기 창의 자리는 공용 틀로 잡힌다(D-00016)</summary>
+    /// <summary>찍기 창의 자리는 공용 틀로 잡힌다</summary>
     public void SetShotFrame(Rect bounds, bool maximized)
     {
         if (bounds is { Width: <= 0 } or { Height: <= 0 }) return;
@@ -312,7 +312,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
         Commit(Current with { ShotTopmost = on });
     }
 
-    /// <summary>연장선·칸수·유사선·기울기를 옆으로 붙여 적는 쪽을 여닫는다(E-0012)</summary>
+    /// <summary>연장선·칸수·유사선·기울기를 옆으로 붙여 적는 쪽을 여닫는다</summary>
     public void SetShotSideOpen(bool open)
     {
         if (open == ShotSideOpen) return;
@@ -325,7 +325,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
         Commit(Current with { ShotInspectorOpen = open });
     }
 
-    /// <summary>빨간 타이머가 오르는 길이 — Delays에 없는 값은 받지 않는다(D-00004)</summary>
+    /// <summary>빨간 타이머가 오르는 길이 — Delays에 없는 값은 받지 않는다</summary>
     public void SetShotDelay(int seconds)
     {
         if (seconds == ShotDelay || !Delays.Contains(seconds)) return;
@@ -338,15 +338,15 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
         Commit(Current with { ShotTrayTold = true });
     }
 
-    /// <summary>테두리 가장자리로 끌어 넓히고 접는 쪽의 너비 — E-0012의 셋째 삼층위(허브도 같은 틀로 받는다).
-    /// 그림판·창 목록와 같은 틀이다(D-00116) </summary>
+    /// <summary>테두리 가장자리로 끌어 넓히고 접는 쪽의 너비(허브도 같은 틀로 받는다).
+    /// 그림판·창 목록와 같은 틀이다 </summary>
     public void SetShotSideWidth(double width)
     {
         if (!double.IsFinite(width) || width <= 0 || width == Current.ShotSideWidth) return;
         Commit(Current with { ShotSideWidth = Math.Round(width) });
     }
 
-    /// <summary>인스펙터의 너비 — 반올림해 적는다(it-00084)</summary>
+    /// <summary>인스펙터의 너비 — 반올림해 적는다</summary>
     public void SetShotInspectorWidth(double width)
     {
         if (!double.IsFinite(width) || width <= 0) return;
@@ -394,7 +394,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
         Commit(Current with { ShotStepSize = size });
     }
 
-    /// <summary>읽은 숫자(@p width)가 범위 밖이면 값을 차리지 않게(it-00017)</summary>
+    /// <summary>읽은 숫자(@p width)가 범위 밖이면 값을 차리지 않게</summary>
     private static double? StrokeIn(double? width) => width is >= StrokeMin and <= BrushMax ? width : null;
 
     public void SetShotStroke(double width, bool highlighter)
@@ -414,7 +414,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
         Commit(Current with { ShotPencilWidth = width });
     }
 
-    /// <summary>층 목록의 높이 — 반올림해 적는다(it-00064)</summary>
+    /// <summary>층 목록의 높이 — 반올림해 적는다</summary>
     public void SetShotLayersHeight(double height)
     {
         if (!double.IsFinite(height) || height <= 0) return;
@@ -428,19 +428,19 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
                                bool ShotToBoard = true,
                                string? ShotView = default,
 
-                               /// <summary>마지막으로 찍은 자리 — 이어 찍으면 거기로(D-00002)</summary>
+                               /// <summary>마지막으로 찍은 자리 — 이어 찍으면 거기로</summary>
                                string? ShotBoard = default,
 
-                               /// <summary>마지막으로 머문 자리 — 다시 열 때 그 자리에서 연다(공용 틀 T-9)</summary>
+                               /// <summary>마지막으로 머문 자리 — 다시 열 때 그 자리에서 연다(공용 틀)</summary>
                                Rect? ShotBounds = default,
                                /// <summary>마지막으로 창을 늘린 때 — 다음으로 열 때 늘린 자리로</summary>
                                bool ShotMaximized = false,
 
-                               /// <summary>마지막 닫힘에서 옆 쪽의 너비, 없으면 바탕대로 잡음(공용 틀 C-10)</summary>
+                               /// <summary>마지막 닫힘에서 옆 쪽의 너비, 없으면 바탕대로 잡음(공용 틀)</summary>
                                double? ShotSideWidth = default,
 
                                bool ShotStartBoard = false,
-                               /// <summary>숫자판 안내는 한 번만 말한다(D-00024)</summary>
+                               /// <summary>숫자판 안내는 한 번만 말한다</summary>
                                bool ShotTrayTold = false,
                                string? ShotTreeView = default,
                                bool ShotTopmost = false,
@@ -457,7 +457,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
                                string? ShotStepInkPick = default,
                                string? ShotForePick = default,
                                string? ShotBackPick = default,
-                               /// <summary>요소 인스펙터 옆의 「각자」 줄(D-00135) — null이면 테마대로 비친다</summary>
+                               /// <summary>요소 인스펙터 옆의 「각자」 줄 — null이면 테마대로 비친다</summary>
                                string? ShotStrokeSwatches = default,
                                string? ShotInkSwatches = default,
                                string? ShotFillSwatches = default,
@@ -470,7 +470,7 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
                                /// <summary>연필이냐 브러시냐 — 손 그림의 드라이브 방식</summary>
                                string? ShotPencilTool = default,
                                int? ShotSmoothing = default,
-                               /// <summary>찍은 것이 남지 않는다(D-00009)</summary>
+                               /// <summary>찍은 것이 남지 않는다</summary>
                                bool ShotNoSave = false,
                                bool ShotNoPointer = false,
                                bool ShotAutoFrame = false);

@@ -292,7 +292,7 @@ public sealed partial class ShotSnipper : Window
 
         _cross = Enumerable.Range(0, 4).Select(i => new Line
         {
-            // 흰 선 + 검은 선을 겹쳐 밝은/어두운 배경 모두에서 보이게(#82)
+            // 흰 선 + 검은 선을 겹쳐 밝은/어두운 배경 모두에서 보이게
             Stroke = i % 2 == 0 ? new SolidColorBrush(Color.FromArgb(0xE6, 0xFF, 0xFF, 0xFF)) : new SolidColorBrush(Color.FromArgb(0x99, 0x00, 0x00, 0x00)),
             StrokeThickness = 1,
             IsHitTestVisible = false,
@@ -384,7 +384,7 @@ public sealed partial class ShotSnipper : Window
         KeyUp += OnKeyUp;
     }
 
-    // 돋보기 — 15×15 픽셀을 8배로 확대 + 가운데 픽셀 표시. 마우스를 따라다닌다(#82)
+    // 돋보기 — 15×15 픽셀을 8배로 확대 + 가운데 픽셀 표시. 마우스를 따라다닌다
     private Border BuildLens()
     {
         const int size = LensCells * LensZoom;
@@ -573,7 +573,7 @@ public sealed partial class ShotSnipper : Window
         MoveCross();
     }
 
-    // 포인터 좌표선 — 어두운 배경에서 흰 선, 밝은 배경에서 검은 선이 보이게 두 색을 겹친다(#82)
+    // 포인터 좌표선 — 어두운 배경에서 흰 선, 밝은 배경에서 검은 선이 보이게 두 색을 겹친다
     private void MoveCross()
     {
         ToScreen(_now, out var cx, out var cy);
