@@ -71,7 +71,7 @@ public sealed class CommonSettings : SettingsBook<CommonSettings.State>
    /// <summary>한계를 0.5~20GB 로 자르고, 숫자가 아니면 2GB 를 쓴다.</summary>
    public void SetThumbLimitGb(double gb)
    {
-      var next = Math.Clamp(double.IsFinite(gb) ? gb : 2, 0.5, 20);
+      var next = Math.Clamp(double.IsFinite(gb) ? gb : 2, ExplorerLook.CacheLimitMinGb, ExplorerLook.CacheLimitMaxGb);
       Save(Current with { ThumbLimitGb = next });
       ThumbStore.Configure(Current.ThumbDirectory, next);
    }
@@ -113,11 +113,11 @@ public sealed class CommonSettings : SettingsBook<CommonSettings.State>
       if (saved.TryGetValue("outputDirectory", out var folder) && SettingsFolder.FromStored(folder) is { } directory) state = state with { OutputDirectory = directory };
       if (TryCleanPrefix(saved.GetValueOrDefault("filePrefix"), out var prefix)) state = state with { FilePrefix = prefix };
       if (Json<string[]>(saved, "paletteColors") is { } colors) state = state with { PaletteColors = colors.Select(c => ColorText.Clean(c, "#FFFFFF")).Distinct().Take(5).ToArray() };
-      if (saved.TryGetValue("shotDirectory", out var shotFolder) && SettingsFolder.FromStored(shotFolder) is { } frames) state = state with { ShotDirectory = frames };
-      if (saved.TryGetValue("shotCapture", out var capture) && SettingsFolder.FromStored(capture) is { } snap) state = state with { ShotCapture = snap };
+      if (saved.TryGetValue("shotDirectory", out var shotFolder) && SettingsFolder.FromStored(shotFolder) is { } shotDirectory) state = state with { ShotDirectory = shotDirectory };
+      if (saved.TryGetValue("shotCapture", out var capture) && SettingsFolder.FromStored(capture) is { } captureFolder) state = state with { ShotCapture = captureFolder };
       if (saved.TryGetValue("shotLastRegion", out var region)) state = state with { ShotLastRegion = region };
-      if (saved.TryGetValue("thumbDirectory", out var cache) && SettingsFolder.FromStored(cache) is { } cache2) state = state with { ThumbDirectory = cache2 };
-      if (saved.TryGetValue("thumbLimitGb", out var limit) && double.TryParse(limit, NumberStyles.Float, CultureInfo.InvariantCulture, out var limit2)) state = state with { ThumbLimitGb = Math.Clamp(limit2, 0.5, 20) };
+      if (saved.TryGetValue("thumbDirectory", out var cache) && SettingsFolder.FromStored(cache) is { } thumbDirectory) state = state with { ThumbDirectory = thumbDirectory };
+      if (saved.TryGetValue("thumbLimitGb", out var limit) && double.TryParse(limit, NumberStyles.Float, CultureInfo.InvariantCulture, out var limitGb)) state = state with { ThumbLimitGb = Math.Clamp(limitGb, ExplorerLook.CacheLimitMinGb, ExplorerLook.CacheLimitMaxGb) };
       if (bool.TryParse(saved.GetValueOrDefault("forceHotkeys"), out var force)) state = state with { ForceHotkeys = force };
       if (bool.TryParse(saved.GetValueOrDefault("explorerLatestOnly"), out var latest)) state = state with { ExplorerLatestOnly = latest };
       if (Json<Dictionary<string, double>>(saved, "saveSpeeds") is { } speeds) state = state with { SaveSpeeds = speeds };
@@ -293,9 +293,9 @@ public sealed class CommonSettings : SettingsBook<CommonSettings.State>
       var originalFolder = _storedOutputDirectory ?? Current.OutputDirectory;
       try { VerifyWritable(OutputDirectory); return; }
       catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { }
-      var documents = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), DefaultFilePrefix);
+      var videos = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), DefaultFilePrefix);
       // 두 폴더가 같으면 한 번만 시도하고, 모두 실패하면 마지막 검사의 오류를 그대로 돌려준다.
-      foreach (var directory in new[] { DefaultOutputDirectory, documents }.Distinct(StringComparer.OrdinalIgnoreCase))
+      foreach (var directory in new[] { DefaultOutputDirectory, videos }.Distinct(StringComparer.OrdinalIgnoreCase))
          try
          {
             VerifyWritable(directory);
@@ -304,7 +304,7 @@ public sealed class CommonSettings : SettingsBook<CommonSettings.State>
             return;
          }
          catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { }
-      VerifyWritable(documents);
+      VerifyWritable(videos);
    }
 
    /// <summary>폴더를 만들고 임시 파일을 열어 쓰기 가능을 검사한다.</summary>

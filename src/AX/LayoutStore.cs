@@ -27,9 +27,7 @@ public sealed class LayoutStore
             return Array.Empty<string>();
         }
 
-        var names = new List<string>();
-        names.AddRange(Directory.EnumerateFiles(Folder, "*" + Extension).Select(Path.GetFileNameWithoutExtension).OfType<string>().Order(StringComparer.CurrentCultureIgnoreCase));
-        return names;
+        return Directory.EnumerateFiles(Folder, "*" + Extension).Select(Path.GetFileNameWithoutExtension).OfType<string>().Order(StringComparer.CurrentCultureIgnoreCase).ToList();
     }
 
     public bool Exists(string name)

@@ -94,7 +94,7 @@ public partial class SettingsWindow : Window
     /// <summary>Draws the host's own shortcut rows, under a heading for each group.</summary>
     private void BuildShortcutRows()
     {
-        var group = (string?)null;
+        string? group = null;
         foreach (var definition in _host.ShortcutRows)
         {
             if (definition.Group != group)
@@ -346,8 +346,7 @@ public partial class SettingsWindow : Window
 
         // CHAINED, not Task.Run: one save at a time, so the last queued draft is the last one
         // written.
-        var previous = _shortcutSaves;
-        _shortcutSaves = SaveAsync(previous, draft, what);
+        _shortcutSaves = SaveAsync(_shortcutSaves, draft, what);
     }
 
     private async Task SaveAsync(Task before, Dictionary<string, string> snapshot, string what)

@@ -191,12 +191,12 @@ public sealed partial class ShotSnipper : Window
     // 캡처 오버레이 표식이 붙은 창 — 고를 창 목록에서 뺀다
     static HashSet<IntPtr> OverlayHandles()
     {
-        var fixedSize = new HashSet<IntPtr>();
+        var overlays = new HashSet<IntPtr>();
         foreach (var handle in TopWindows())
         {
-            if (GetProp(handle, OverlayMark) != IntPtr.Zero) fixedSize.Add(handle);
+            if (GetProp(handle, OverlayMark) != IntPtr.Zero) overlays.Add(handle);
         }
-        return fixedSize;
+        return overlays;
     }
 
     // 캡처 오버레이가 지금 보이는가
@@ -392,16 +392,16 @@ public sealed partial class ShotSnipper : Window
         RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.NearestNeighbor);
         RenderOptions.SetBitmapScalingMode(_lensBrush, BitmapScalingMode.NearestNeighbor);
         var cell = new Rectangle { Width = 10, Height = 10, Stroke = Brushes.White, StrokeThickness = 1, Margin = new Thickness(55, 55, 0, 0), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
-        var image2 = new Grid { Width = size, Height = size, ClipToBounds = true, Background = Brushes.Black };
-        image2.Children.Add(image);
-        image2.Children.Add(cell);
+        var zoomed = new Grid { Width = size, Height = size, ClipToBounds = true, Background = Brushes.Black };
+        zoomed.Children.Add(image);
+        zoomed.Children.Add(cell);
 
         var info = new DockPanel { Margin = new Thickness(2, 5, 2, 1) };
         info.Children.Add(_lensSwatch);
         info.Children.Add(_lensText);
 
         var stack = new StackPanel();
-        stack.Children.Add(image2);
+        stack.Children.Add(zoomed);
         stack.Children.Add(info);
         _lens.Child = stack;
         return _lens;
@@ -631,8 +631,7 @@ public sealed partial class ShotSnipper : Window
             swatch = $"#{_pixel[2]:X2}{_pixel[1]:X2}{_pixel[0]:X2}";
             _lensSwatch.Background = new SolidColorBrush(Color.FromRgb(_pixel[2], _pixel[1], _pixel[0]));
         }
-        var cultureInvariant = System.Globalization.CultureInfo.InvariantCulture;
-        _lensText.Text = $"{screenX.ToString(cultureInvariant)}, {screenY.ToString(cultureInvariant)}  {swatch}";
+        _lensText.Text = $"{screenX.ToString(CultureInfo.InvariantCulture)}, {screenY.ToString(CultureInfo.InvariantCulture)}  {swatch}";
 
         var monitor = ToWindow(ShotTargets.MonitorAt(_monitors, screenX, screenY, _area).Bounds);
         var lensWidth = _lens.Width;
@@ -704,8 +703,8 @@ public sealed partial class ShotSnipper : Window
             ExcludeFromCapture(handle);
             if (GetCursorPos(out var point) && GetWindowRect(handle, out var rect))
             {
-                var p = new PixelRect(GetSystemMetrics(SM_XVIRTUALSCREEN), GetSystemMetrics(SM_YVIRTUALSCREEN), GetSystemMetrics(SM_CXVIRTUALSCREEN), GetSystemMetrics(SM_CYVIRTUALSCREEN));
-                var monitor = ShotTargets.MonitorAt(ShotDesktop.Monitors(), point.X, point.Y, p).Bounds;
+                var virtualScreen = new PixelRect(GetSystemMetrics(SM_XVIRTUALSCREEN), GetSystemMetrics(SM_YVIRTUALSCREEN), GetSystemMetrics(SM_CXVIRTUALSCREEN), GetSystemMetrics(SM_CYVIRTUALSCREEN));
+                var monitor = ShotTargets.MonitorAt(ShotDesktop.Monitors(), point.X, point.Y, virtualScreen).Bounds;
                 SetWindowPos(handle, HwndTopmost,
                     monitor.X + (monitor.Width - (rect.Right - rect.Left)) / 2,
                     monitor.Y + CountdownTopOffset, 0, 0,

@@ -79,7 +79,7 @@ public sealed class UpdateIndicator
         if (msg != ToolSignal.Message) return 0;
         var code = wParam.ToInt32();
         if (AppUpdate.OnToolSignal(code, lParam.ToInt32())) return 0;
-        if (code == 2) _window.Dispatcher.BeginInvoke(() => { if (ToolState.IsRecording) RecordingStarted?.Invoke(); Recompute(); });
+        if (code == (int)ToolSignalKind.RecordingStarted) _window.Dispatcher.BeginInvoke(() => { if (ToolState.IsRecording) RecordingStarted?.Invoke(); Recompute(); });
         return 0;
     }
 }
