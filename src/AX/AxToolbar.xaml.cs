@@ -242,7 +242,7 @@ public partial class AxToolbar : UserControl
             DroppedFiles(e) is not { } files) { RefreshSend(); return; }
         var paths = files.ToList();
         // 끌어놓기가 풀리기 전에는 도구전환 · 창쌓기 차례가 남아 있다 - 부르는 차례를 끌어놓기 뒤로 미룬다
-        Dispatcher.BeginInvoke(new System.Action(() => SendTo(id, paths)));
+        Dispatcher.BeginInvoke(() => SendTo(id, paths));
     }
 
     /// <summary>방금 보낸 도구의 그림에 숨 한 번 튄다 - 말과 몸짓이 어긋나지 않게.</summary>

@@ -28,9 +28,9 @@ public sealed class DragPick
 {
 	/// <summary>Fill and outline of the band.</summary>
 	static readonly Brush Fill = Frozen(new SolidColorBrush(
-		WithAlpha("#2A7FC9", 34)));
+		WithAlpha(ExplorerLook.PickLine, ExplorerLook.PickFillAlpha)));
 	static readonly Pen Line = Frozen(new Pen(
-		Frozen(new SolidColorBrush(WithAlpha("#2A7FC9", 255))), 1));
+		Frozen(new SolidColorBrush(WithAlpha(ExplorerLook.PickLine, 255))), 1));
 
 	/// <summary>
 	/// Past this many changed crossings in one update the whole selection is
@@ -72,11 +72,11 @@ public sealed class DragPick
 	public static double ScrollStep(double pos, double length)
 	{
 		if (!double.IsFinite(pos) || length <= 0) return 0;
-		var edge = System.Math.Min(24, length / 2);
+		var edge = System.Math.Min(ExplorerLook.PickEdge, length / 2);
 		var d = pos < edge ? pos - edge : pos > length - edge ? pos - (length - edge) : 0;
 		if (d == 0) return 0;
-		return System.Math.Sign(d) * System.Math.Min(40,
-			System.Math.Max(2, System.Math.Ceiling(System.Math.Abs(d) / 2)));
+		return System.Math.Sign(d) * System.Math.Min(ExplorerLook.PickSpeedMax,
+			System.Math.Max(ExplorerLook.PickSpeedMin, System.Math.Ceiling(System.Math.Abs(d) / 2)));
 	}
 
 	/// <summary>
@@ -131,7 +131,7 @@ public sealed class DragPick
 		_options = options;
 		_timer = new DispatcherTimer(DispatcherPriority.Input)
 		{
-			Interval = TimeSpan.FromMilliseconds(16)
+			Interval = TimeSpan.FromMilliseconds(ExplorerLook.PickTickMs)
 		};
 		_timer.Tick += (_, _) => Tick();
 
@@ -450,7 +450,7 @@ public sealed class DragPick
 
 	void OnPreProcessInput(object sender, PreProcessInputEventArgs e)
 	{
-		if (e.StagingItem.Input is KeyEventArgs { Key: Key.Escape, RoutedEvent: { } rs } k
+		if (e.StagingItem.Input is KeyEventArgs { Key: Key.Escape, RoutedEvent: { } rs }
 			&& rs == Keyboard.PreviewKeyDownEvent)
 		{
 			e.Cancel();
@@ -484,7 +484,7 @@ public sealed class DragPick
 	{
 		if (panel is null) return null;
 		var count = _list.Items.Count;
-		var mar = panel.Children.Count > 0 && panel.Children[0] is FrameworkElement fe
+		var margin = panel.Children.Count > 0 && panel.Children[0] is FrameworkElement fe
 			? fe.Margin : new Thickness();
 
 		/// The thumbnail panel knows every cell's rect itself, including the
@@ -492,7 +492,7 @@ public sealed class DragPick
 		if (panel is ThumbPanel thumbs)
 		{
 			return new DragPickMap(count,
-				i => Inside(thumbs.CellRect(i), mar),
+				i => Inside(thumbs.CellRect(i), margin),
 				new Vector(0, thumbs.VerticalOffset));
 		}
 
@@ -509,7 +509,7 @@ public sealed class DragPick
 				- (child is FrameworkElement fwe ? fwe.Margin.Top : 0);
 			var width = panel.ActualWidth;
 			return new DragPickMap(count,
-				i => Inside(new Rect(0, i * height, width, height), mar),
+				i => Inside(new Rect(0, i * height, width, height), margin),
 				new Vector(0, at * height - y));
 		}
 		return null;

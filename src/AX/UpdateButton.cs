@@ -14,9 +14,9 @@ namespace AX;
 /// </summary>
 public sealed class UpdateButton : Button
 {
-    static readonly Color Line = Parse("#454545");
-    static readonly Color BreathFrom = Parse("#3A3A3A");// 숨 저점 색
-    static readonly Color Accent = Parse("#2A7FC9");
+    static readonly Color Line = Parse(ExplorerLook.CornerLine);
+    static readonly Color BreathFrom = Parse(ExplorerLook.UpdateBreathFrom);// 숨 저점 색
+    static readonly Color Accent = Parse(ExplorerLook.UpdateAccent);
     readonly Border _frame;
     readonly Path _icon;                                // 다이아몬드. 준비되면 채운다
     readonly Border _count;                             // 쌓인 판본 수. 없으면 숨김
@@ -32,14 +32,14 @@ public sealed class UpdateButton : Button
     public UpdateButton()
     {
         _line = new SolidColorBrush(Line);
-        Width = Height = 19.2;
+        Width = Height = ExplorerLook.CornerButton;
         Cursor = Cursors.Hand;
         Focusable = true;
         Template = new ControlTemplate(typeof(Button)) { VisualTree = new FrameworkElementFactory(typeof(ContentPresenter)) };
 
         _icon = new Path
         {
-            Width = 10.4, Height = 10.4, Stretch = Stretch.Uniform,
+            Width = ExplorerLook.CornerIcon, Height = ExplorerLook.CornerIcon, Stretch = Stretch.Uniform,
             StrokeThickness = 1.6, StrokeLineJoin = PenLineJoin.Round,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
@@ -48,9 +48,9 @@ public sealed class UpdateButton : Button
         };
         _frame = new Border
         {
-            Background = new SolidColorBrush(Parse("#202020")),
+            Background = new SolidColorBrush(Parse(ExplorerLook.CornerFill)),
             BorderBrush = _line,
-            BorderThickness = new Thickness(2),
+            BorderThickness = new Thickness(ExplorerLook.UpdateLine),
             CornerRadius = new CornerRadius(9.6),
             Child = _icon,
         };
@@ -58,13 +58,13 @@ public sealed class UpdateButton : Button
         // 쌓인 판본 수 — 면 우상단에 뱃지로.
         _countText = new TextBlock
         {
-            FontSize = 8, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White,
+            FontSize = ExplorerLook.UpdateCountFont, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White,
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             TextAlignment = TextAlignment.Center,
         };
         _count = new Border
         {
-            MinWidth = 12, Height = 12, CornerRadius = new CornerRadius(6),
+            MinWidth = ExplorerLook.UpdateCountSize, Height = ExplorerLook.UpdateCountSize, CornerRadius = new CornerRadius(6),
             Padding = new Thickness(2, 0, 2, 0),
             Background = new SolidColorBrush(Accent), Child = _countText,
             HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
@@ -76,7 +76,7 @@ public sealed class UpdateButton : Button
         grid.Children.Add(_count);
 
         Content = grid;
-        AutomationProperties.SetName(this, "업데이트");
+        AutomationProperties.SetName(this, ExplorerLook.UpdateTitle);
         Loaded += (_, _) => Attach();
         Unloaded += (_, _) => Detach();
         IsVisibleChanged += (_, _) => Paint();
@@ -128,13 +128,13 @@ public sealed class UpdateButton : Button
         _count.Visibility = badge == null ? Visibility.Collapsed : Visibility.Visible;
 
         _icon.Fill = show ? new SolidColorBrush(Accent) : Brushes.Transparent;
-        _icon.Stroke = new SolidColorBrush(Parse(show ? "#5AA0DC" : "#9A9A9A"));
+        _icon.Stroke = new SolidColorBrush(Parse(show ? ExplorerLook.UpdateAccentLine : ExplorerLook.CornerIconColor));
 
         bool breathe = (_indicator?.Breathe ?? false) && IsVisible;
         Breath(breathe);
         if (!breathe)
         {
-            _line.Color = IsMouseOver && status.Stage != UpdateStage.Idle ? Parse("#6F93BC") : show ? Accent : Line;
+            _line.Color = IsMouseOver && status.Stage != UpdateStage.Idle ? Parse(ExplorerLook.CornerHoverLine) : show ? Accent : Line;
         }
     }
 
@@ -148,8 +148,8 @@ public sealed class UpdateButton : Button
             _line.BeginAnimation(SolidColorBrush.ColorProperty, null);  // 값 잠금 해제 — 이후 Color 대입이 먹는다
             return;
         }
-        var period = TimeSpan.FromMilliseconds(1000);
-        _line.BeginAnimation(SolidColorBrush.ColorProperty, new ColorAnimation(BreathFrom, Parse("#37A5FF"), new Duration(period))
+        var period = TimeSpan.FromMilliseconds(ExplorerLook.UpdateBreathMs / 2);
+        _line.BeginAnimation(SolidColorBrush.ColorProperty, new ColorAnimation(BreathFrom, Parse(ExplorerLook.UpdateBreathTo), new Duration(period))
         {
             AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever,
             EasingFunction = new System.Windows.Media.Animation.SineEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut },

@@ -14,8 +14,8 @@ namespace AX;
 /// </summary>
 public sealed class UpdateCorner : StackPanel
 {
-    const double Step = 19.2;   // 버튼 지름 19.2
-    const double TopGap = 6;
+    const double Step = ExplorerLook.CornerButton;   // 버튼 지름 19.2
+    const double TopGap = ExplorerLook.CornerRowGap;
 
     double _alignUnder;
     public event EventHandler SettingsRequested;
@@ -35,8 +35,8 @@ public sealed class UpdateCorner : StackPanel
         HorizontalAlignment = HorizontalAlignment.Right;
         Margin = new Thickness(0, TopGap, 0, 0);
 
-        Gear = CornerButton("Icon.Gear", "설정", "설정 · 단축키 · 저장 위치 · 정보");
-        Gear.Margin = new Thickness(14, 0, 0, 0);
+        Gear = CornerButton("Icon.Gear", ExplorerLook.SettingsTitle, "설정 · 단축키 · 저장 위치 · 정보");
+        Gear.Margin = new Thickness(ExplorerLook.CornerGap, 0, 0, 0);
         Gear.Click += (_, _) => SettingsRequested?.Invoke(this, EventArgs.Empty);
 
         Children.Add(Update);
@@ -45,10 +45,10 @@ public sealed class UpdateCorner : StackPanel
 
     static Button CornerButton(string icon, string name, string tip)
     {
-        var stroke = new SolidColorBrush(UpdateButton.Parse("#9A9A9A"));
+        var stroke = new SolidColorBrush(UpdateButton.Parse(ExplorerLook.CornerIconColor));
         var path = new Path
         {
-            Width = Step * 0.8, Height = Step * 0.8, Stretch = Stretch.Uniform,
+            Width = ExplorerLook.GearIcon, Height = ExplorerLook.GearIcon, Stretch = Stretch.Uniform,
             StrokeThickness = 1.6, StrokeLineJoin = PenLineJoin.Round,
             StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, Fill = Brushes.Transparent,
             Stroke = stroke,
@@ -63,8 +63,8 @@ public sealed class UpdateCorner : StackPanel
             Content = new Border { Background = Brushes.Transparent, Child = path },
         };
         AutomationProperties.SetName(b, name);
-        b.MouseEnter += (_, _) => stroke.Color = UpdateButton.Parse("#E6E6E6");
-        b.MouseLeave += (_, _) => stroke.Color = UpdateButton.Parse("#9A9A9A");
+        b.MouseEnter += (_, _) => stroke.Color = UpdateButton.Parse(ExplorerLook.GearHoverIcon);
+        b.MouseLeave += (_, _) => stroke.Color = UpdateButton.Parse(ExplorerLook.CornerIconColor);
         return b;
     }
 }

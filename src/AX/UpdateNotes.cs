@@ -41,11 +41,9 @@ public static class UpdateNotes
     /// <summary>도구별 보기 — 줄이 하나도 남지 않는 판본은 뺀다.</summary>
     public static IReadOnlyList<ReleaseNotes.Section> Filter(IEnumerable<ReleaseNotes.Section> sections, string tool)
     {
-        var kept = new List<ReleaseNotes.Section>();
-        kept.AddRange(from s in sections
-                      let section = tool == null ? s : new ReleaseNotes.Section(s.Version, [.. s.Lines.Where(l => Split(l).Tools.Contains(tool))])
-                      where section.Lines.Count > 0 select section);
-        return kept;
+        return (from s in sections
+                let section = tool == null ? s : new ReleaseNotes.Section(s.Version, [.. s.Lines.Where(l => Split(l).Tools.Contains(tool))])
+                where section.Lines.Count > 0 select section).ToList();
     }
 
     /// <summary>판 수 — 빈 목록도 1판이다.</summary>
@@ -59,7 +57,7 @@ public static class UpdateNotes
             : Math.Max(1, ReleaseNotes.Parse(status.Notes, VersionOf(status.Current)).Count);
 
     /// <summary>버튼 뱃지 — 0은 표시하지 않는다. 1–9는 숫자 그대로, 그 위는 9+.</summary>
-    public static string CountText(int behind) => behind < 1 ? null : behind <= 9 ? behind.ToString(System.Globalization.CultureInfo.InvariantCulture) : $"{9}+";
+    public static string CountText(int behind) => behind < ExplorerLook.UpdateCountFrom ? null : behind <= ExplorerLook.UpdateCountMax ? behind.ToString(System.Globalization.CultureInfo.InvariantCulture) : $"{ExplorerLook.UpdateCountMax}+";
 
     /// <summary>
     /// 설치판 버전 문자열에서 접미사(-, +)를 떼고 (Major, Minor, Build)만 남긴다.
