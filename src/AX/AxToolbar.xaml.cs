@@ -188,7 +188,7 @@ public partial class AxToolbar : UserControl
     {
         var menu = new MenuItem
         {
-            Header = "보내기",
+            Header = ExplorerLook.MenuSend,
             Icon = new Path
             {
                 Style = (Style)System.Windows.Application.Current.FindResource("Icon"),

@@ -20,7 +20,7 @@ public partial class ExplorerHeadTools : UserControl
 		public ExplorerHeadTools()
 		{
 			InitializeComponent();
-			Latest.ToolTip = "마지막 폴더만 펼치기 — 켜면 켤 때마다 가장 최근 폴더(마지막 연도 → 달 → 날)만 펼칩니다 · 끄면 펼쳐 둔 그대로 엽니다";
+			Latest.ToolTip = ExplorerLook.LatestTip;
 			Latest.Checked += (_, _) => PaintLatest();
 			Latest.Unchecked += (_, _) => PaintLatest();
 			PaintLatest();
@@ -49,9 +49,9 @@ public partial class ExplorerHeadTools : UserControl
 			if (collapseNext == _anyOpen) return;
 			_anyOpen = collapseNext;
 			FoldGlyph.Data = collapseNext ? FoldGlyphIn : FoldGlyphOut;
-			Fold.ToolTip = collapseNext ? "모두 접기" : "한 단 펼치기";
+			Fold.ToolTip = collapseNext ? ExplorerLook.FoldAll : ExplorerLook.FoldStep;
 			/// The geometry is decoration: the tooltip carries what a pointing
 			/// user still needs, and a screen reader needs the same sentence.
-			AutomationProperties.SetName(Fold, collapseNext ? "모두 접기" : "한 단 펼치기");
+			AutomationProperties.SetName(Fold, collapseNext ? ExplorerLook.FoldAll : ExplorerLook.FoldStep);
 		}
 	}

@@ -112,16 +112,14 @@ public static class Thumbnails
     // One ffmpeg run that seeks to sixteen points of the clip and stacks the frames side by side
     public static string[] StripArguments(string path, double seconds, string output)
     {
-        int frames = 16;
-        int w = 320;
         var list = new List<string> { "-v", "error", "-nostdin", "-y" };
-        for (int i = 0; i < frames; i++)
+        for (int i = 0; i < ExplorerLook.ScrubFrames; i++)
             list.AddRange(["-skip_frame", "nokey", "-noaccurate_seek", "-ss",
                 ExplorerLook.ScrubAtMs(seconds, i).ToString(CultureInfo.InvariantCulture) + "ms", "-i", path]);
-        var pieces = string.Join(";", Enumerable.Range(0, frames)
-            .Select(i => $"[{i}:v:0]setpts=PTS-STARTPTS,scale={w}:-2,setsar=1[v{i}]"));
-        var stack = string.Concat(Enumerable.Range(0, frames).Select(i => $"[v{i}]"))
-                    + $"hstack=inputs={frames}[out]";
+        var pieces = string.Join(";", Enumerable.Range(0, ExplorerLook.ScrubFrames)
+            .Select(i => $"[{i}:v:0]setpts=PTS-STARTPTS,scale={ExplorerLook.ScrubWidth}:-2,setsar=1[v{i}]"));
+        var stack = string.Concat(Enumerable.Range(0, ExplorerLook.ScrubFrames).Select(i => $"[v{i}]"))
+                    + $"hstack=inputs={ExplorerLook.ScrubFrames}[out]";
         list.AddRange(["-filter_complex", pieces + ";" + stack, "-map", "[out]", "-frames:v", "1", "-an", "-sn", output]);
         return list.ToArray();
     }
@@ -180,16 +178,16 @@ public static class Thumbnails
                     // Another run may have made it while this one waited
                     if (ThumbStore.FindStrip(key) is { } done) return done;
 
-                    double startOfFilm = ThumbStore.FindInfo(key) is { Seconds: > 0 } length
+                    double seconds = ThumbStore.FindInfo(key) is { Seconds: > 0 } length
                         ? length.Seconds
                         : 0;
-                    if (startOfFilm <= 0)
+                    if (seconds <= 0)
                     {
                         try
                         {
                             var probe = await MediaTools.ProbeAsync(path, CancellationToken.None).ConfigureAwait(false);
-                            startOfFilm = probe.Duration;
-                            if (startOfFilm > 0)
+                            seconds = probe.Duration;
+                            if (seconds > 0)
                             {
                                 var info = ThumbStore.FindInfo(key).GetValueOrDefault();
                                 info.Width = probe.Width;
@@ -200,10 +198,10 @@ public static class Thumbnails
                         }
                         catch (Exception ex) when (ex is not OutOfMemoryException)
                         {
-                            startOfFilm = 0;
+                            seconds = 0;
                         }
                     }
-                    if (startOfFilm <= 0)
+                    if (seconds <= 0)
                     {
                         Refused(key);
                         return null;
@@ -215,7 +213,7 @@ public static class Thumbnails
                     try
                     {
                         await RunFfmpegAsync(CancellationToken.None,
-                            StripArguments(path, startOfFilm, building)).ConfigureAwait(false);
+                            StripArguments(path, seconds, building)).ConfigureAwait(false);
                         if (!File.Exists(building) || new FileInfo(building).Length == 0)
                         {
                             Refused(key);
@@ -298,12 +296,11 @@ public static class Thumbnails
             var whole = new BitmapImage();
             whole.BeginInit(); whole.CacheOption = BitmapCacheOption.OnLoad; whole.UriSource = new Uri(file);
             whole.EndInit(); whole.Freeze();
-            var frames = 16;
-            var cut = whole.PixelWidth / frames;
+            var cut = whole.PixelWidth / ExplorerLook.ScrubFrames;
             var high = whole.PixelHeight;
             if (cut <= 0 || high <= 0) return null;
-            var pictures = new BitmapSource[frames];
-            for (int i = 0; i < frames; i++)
+            var pictures = new BitmapSource[ExplorerLook.ScrubFrames];
+            for (int i = 0; i < ExplorerLook.ScrubFrames; i++)
             {
                 var picture = new CroppedBitmap(whole, new Int32Rect(i * cut, 0, cut, high));
                 picture.Freeze();
