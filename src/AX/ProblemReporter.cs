@@ -60,10 +60,8 @@ namespace AX
                     if (pending.Count == 0) return;
                     if (ProblemReports.AutoSend)
                     {
-                        foreach ((string Path, ProblemReport Report) item in pending.Take(5))
+                        foreach ((string path, ProblemReport report) in pending.Take(5))
                         {
-                            string path = item.Path;
-                            ProblemReport report = item.Report;
                             ProblemReporter.Enrich(report);
                             try
                             {
@@ -337,11 +335,11 @@ namespace AX
 
         internal static string ReadTail(string path, int bytes)
         {
-            string label = ReadTailOne(path, bytes);
-            int rollover = bytes - (label?.Length ?? 0);
-            if (rollover <= 1024) return label;
-            string emit = ReadTailOne(CrashGuard.OlderLogPath(path), rollover);
-            return emit != null ? emit + label : label;
+            string tail = ReadTailOne(path, bytes);
+            int rollover = bytes - (tail?.Length ?? 0);
+            if (rollover <= 1024) return tail;
+            string older = ReadTailOne(CrashGuard.OlderLogPath(path), rollover);
+            return older != null ? older + tail : tail;
         }
 
         private static string ReadTailOne(string path, int bytes)
@@ -507,8 +505,7 @@ namespace AX
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             double width = value is double d && double.IsFinite(d) ? d : 0;
-            double scale;
-            scale = parameter is string text && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double ratio) && ratio > 0 ? ratio : 0.5625;
+            double scale = parameter is string text && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double ratio) && ratio > 0 ? ratio : 0.5625;
             return Math.Max(1, Math.Round(width * scale));
         }
 

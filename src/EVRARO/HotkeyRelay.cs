@@ -132,7 +132,7 @@ public sealed class HotkeyRelay : IDisposable {
 
   static bool SlotEmpty() {
     using (HotkeyOwnerSlot.Claim())
-      return HotkeyOwnerSlot.Read().Item1 == 0;
+      return HotkeyOwnerSlot.Read().Pid == 0;
   }
 
   void OnYield(ToolMessage message) {
@@ -144,7 +144,7 @@ public sealed class HotkeyRelay : IDisposable {
       _pipe = null;
       IsOwner = false;
       using (HotkeyOwnerSlot.Claim())
-        if (HotkeyOwnerSlot.Read().Item1 == Environment.ProcessId)
+        if (HotkeyOwnerSlot.Read().Pid == Environment.ProcessId)
           HotkeyOwnerSlot.Write(0, "");
       Wait(stepping);
     }
@@ -203,7 +203,7 @@ public sealed class HotkeyRelay : IDisposable {
     var forced = WantForced;
     var held = forced ? new List<string>() : null;
     var ok = TryRegister(shortcuts, held);
-    var watched = held is { Count: > 0 } ? GlobalHotkeys.Bindings(shortcuts, RecordKeys).Where(b => held.Contains(b.Item2)).ToList() : new List<(HotkeyBinding Binding, string Id)>();
+    var watched = held is { Count: > 0 } ? GlobalHotkeys.Bindings(shortcuts, RecordKeys).Where(b => held.Contains(b.Id)).ToList() : new List<(HotkeyBinding Binding, string Id)>();
 
     var simpleCaptures = !RecordKeys && held is { Count: > 0 } && Shortcuts.GlobalOnes.Any(d => held.Contains(d.Id));
     var need = watched.Count > 0 || simpleCaptures;
@@ -462,7 +462,7 @@ public sealed class HotkeyRelay : IDisposable {
     if (IsOwner) {
       try {
         using (HotkeyOwnerSlot.Claim())
-          if (HotkeyOwnerSlot.Read().Item1 == Environment.ProcessId)
+          if (HotkeyOwnerSlot.Read().Pid == Environment.ProcessId)
             HotkeyOwnerSlot.Write(0, "");
       } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
       }
