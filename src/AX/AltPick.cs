@@ -6,13 +6,13 @@ using System.Windows.Input;
 
 namespace AX;
 
-/// Multi-selection layered onto the ListBoxes: Opt-click toggles a row in or
-/// out, Opt-Shift-click extends the selection as a contiguous range from the
+/// Multi-selection layered onto the ListBoxes: Alt-click toggles a row in or
+/// out, Alt-Shift-click extends the selection as a contiguous range from the
 /// anchor item to the one just clicked. The selection is recomputed whole and
 /// committed in one go.
 public static class AltPick
 {
-	/// The origin item: the row a following Opt-Shift-click extends from.
+	/// The origin item: the row a following Alt-Shift-click extends from.
 	private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ListBox, Anchor> Anchors = new();
 
 	/// The ListBox's own anchor item; private, so it is reached by reflection.
@@ -21,10 +21,10 @@ public static class AltPick
 	/// The protected whole-selection commit of ListBox; reached by reflection.
 	private static readonly MethodInfo SetSelected = typeof(ListBox).GetMethod("SetSelectedItems", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
-	/// Whether the modifiers are an extending multi-select: Opt held without Ctrl.
+	/// Whether the modifiers are an extending multi-select: Alt held without Ctrl.
 	public static bool Held(ModifierKeys modifiers) => (modifiers & ModifierKeys.Alt) != 0 && (modifiers & ModifierKeys.Control) == 0;
 
-	/// Whether the modifiers are the Opt-Shift range chord.
+	/// Whether the modifiers are the Alt-Shift range chord.
 	public static bool Range(ModifierKeys modifiers) => Held(modifiers) && (modifiers & ModifierKeys.Shift) != 0;
 
 	/// Keeps the anchor on the row each single-item selection change arrives
@@ -57,19 +57,19 @@ public static class AltPick
 		}
 	}
 
-	/// An Opt-click toggles the clicked row and makes it the anchor; an
-	/// Opt-Shift-click adds the range from the anchor (or the selected item)
+	/// An Alt-click toggles the clicked row and makes it the anchor; an
+	/// Alt-Shift-click adds the range from the anchor (or the selected item)
 	/// to the clicked row. The optional filter `can` decides which rows of a
 	/// range may be added.
 	public static void Apply(ListBox list, object item, bool range, Func<object, bool>? can = null)
 	{
-		Anchor b = Anchors.GetOrCreateValue(list);
+		Anchor anchor = Anchors.GetOrCreateValue(list);
 		var picked = new System.Collections.Generic.List<object>(list.SelectedItems.Cast<object>());
 		var set = new System.Collections.Generic.HashSet<object>(picked);
 		if (range)
 		{
 			System.Windows.Controls.ItemCollection items = list.Items;
-			var from = b.Item is { } anchored ? items.IndexOf(anchored) : -1;
+			var from = anchor.Item is { } anchored ? items.IndexOf(anchored) : -1;
 			if (from < 0 && list.SelectedItem is { } selected)
 				from = items.IndexOf(selected);
 			var to = items.IndexOf(item);
@@ -88,17 +88,17 @@ public static class AltPick
 				}
 			}
 			if (from < 0)
-				b.Item = item;
+				anchor.Item = item;
 		}
 		else
 		{
-			// Opt-click toggles in place and makes the clicked row the anchor
-			// for a following Opt-Shift.
+			// Alt-click toggles in place and makes the clicked row the anchor
+			// for a following Alt-Shift.
 			if (set.Contains(item))
 				picked.RemoveAll(p => Equals(p, item));
 			else
 				picked.Add(item);
-			b.Item = item;
+			anchor.Item = item;
 		}
 
 		_applying = true;
@@ -121,10 +121,10 @@ public static class AltPick
 	{
 		if (SetSelected?.Invoke(list, new object[] { picked }) is true)
 			return;
-		foreach (var out1 in list.SelectedItems.Cast<object>().Where(p => !picked.Contains(p)).ToList())
-			list.SelectedItems.Remove(out1);
-		foreach (var in1 in picked.Where(p => !list.SelectedItems.Contains(p)))
-			list.SelectedItems.Add(in1);
+		foreach (var dropped in list.SelectedItems.Cast<object>().Where(p => !picked.Contains(p)).ToList())
+			list.SelectedItems.Remove(dropped);
+		foreach (var added in picked.Where(p => !list.SelectedItems.Contains(p)))
+			list.SelectedItems.Add(added);
 	}
 
 	private sealed class Anchor

@@ -135,9 +135,9 @@ internal static class AppLeftovers
             var changed = false;
             using (var ext = classes.OpenSubKey(".axb"))
                 if (ext?.GetValue(null) as string == BoardProgId) { ext.Dispose(); classes.DeleteSubKeyTree(".axb", throwOnMissingSubKey: false); changed = true; }
-            using (var pd = classes.OpenSubKey(BoardProgId))
-                if (pd is not null) { pd.Dispose(); classes.DeleteSubKeyTree(BoardProgId, throwOnMissingSubKey: false); changed = true; }
-            if (changed) SHChangeNotify(0x08000000, 0, 0, 0); // SHCNE_ASSOCCHANGED
+            using (var progId = classes.OpenSubKey(BoardProgId))
+                if (progId is not null) { progId.Dispose(); classes.DeleteSubKeyTree(BoardProgId, throwOnMissingSubKey: false); changed = true; }
+            if (changed) SHChangeNotify(ShellNotify.AssocChanged, 0, 0, 0);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         { CrashGuard.Log("uninstall-filetype", ex); /* registry failure should not block uninstall */ }

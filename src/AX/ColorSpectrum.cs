@@ -187,11 +187,11 @@ public static class ColorSpectrum
 
         root.Children.Add(pad);
 
-        StackPanel numbers = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
-        numbers.Children.Add(drop);
-        numbers.Children.Add(chip);
-        numbers.Children.Add(barCell);
-        root.Children.Add(numbers);
+        StackPanel row = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
+        row.Children.Add(drop);
+        row.Children.Add(chip);
+        row.Children.Add(barCell);
+        root.Children.Add(row);
 
         StackPanel boxes = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
         StackPanel labels = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 0) };

@@ -13,7 +13,7 @@ public sealed class OpacityField : DockPanel
 
 	public OpacityField()
 	{
-		var slider = new Slider
+		_slider = new Slider
 		{
 			Minimum = 0,
 			Maximum = Max,
@@ -24,7 +24,6 @@ public sealed class OpacityField : DockPanel
 			IsMoveToPointEnabled = true,
 			VerticalAlignment = System.Windows.VerticalAlignment.Center,
 		};
-		_slider = slider;
 		_value = new TextBlock();
 
 		AutomationProperties.SetName(_slider, "불투명도");

@@ -212,7 +212,7 @@ public sealed class ToolMenuBar
             child.IsEnabled = line.Enabled?.Invoke() ?? true;
             var check = line.Checked?.Invoke() ?? false;
             if (line.Checked is not null) child.IsChecked = check;
-            if (child.Icon is UIElement on) on.Visibility = check ? Visibility.Visible : Visibility.Hidden;
+            if (child.Icon is UIElement glyph) glyph.Visibility = check ? Visibility.Visible : Visibility.Hidden;
             child.InputGestureText = line.ShortcutId is not null ? ShortcutText?.Invoke(line.ShortcutId) ?? ""
                 : line.Gesture ?? "";
             if (line.Header is not null && child.Header is TextBlock header) header.Text = line.Header();
