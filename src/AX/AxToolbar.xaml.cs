@@ -299,8 +299,8 @@ public partial class AxToolbar : UserControl
     /// <summary>도구 탭과 제목 사이의 간격 너비를 넓힌다.</summary>
     public bool WideGap
     {
-        get => CaptionGap.Width >= 37;
-        set => CaptionGap.Width = value ? 37 : 12;
+        get => CaptionGap.Width >= TitleBarSize.ToolGap;
+        set => CaptionGap.Width = value ? TitleBarSize.ToolGap : TitleBarSize.ToolGapNarrow;
     }
 
     /// <summary>좁은 제목줄에서 도구 탭 대신 나오는 자리 · 들어 있는 그림 · 말은 지금 도구의 것(누르면 도구전환 메뉴).</summary>

@@ -20,9 +20,9 @@ public static class StartupSmoke
 
     static string? Find()
     {
-        var a = Environment.GetCommandLineArgs();
-        var i = Array.IndexOf(a, "--smoke");
-        return i >= 0 && i + 1 < a.Length ? Path.GetFullPath(a[i + 1]) : null;
+        var args = Environment.GetCommandLineArgs();
+        var i = Array.IndexOf(args, "--smoke");
+        return i >= 0 && i + 1 < args.Length ? Path.GetFullPath(args[i + 1]) : null;
     }
 
     static readonly List<string> Errors = new();
@@ -50,12 +50,12 @@ public static class StartupSmoke
         _timer = new DispatcherTimer(DispatcherPriority.Background, app.Dispatcher) { Interval = TimeSpan.FromMilliseconds(200) };
         _timer.Tick += (_, _) =>
         {
-            var w = app.MainWindow;
-            if (loaded is null && w is { IsLoaded: true }) loaded = clock.Elapsed;
+            var window = app.MainWindow;
+            if (loaded is null && window is { IsLoaded: true }) loaded = clock.Elapsed;
             if (loaded is { } at && clock.Elapsed - at >= TimeSpan.FromSeconds(AliveSeconds))
-                Finish(app, w, at, why: null);
+                Finish(app, window, at, why: null);
             else if (loaded is null && clock.Elapsed > TimeSpan.FromSeconds(LimitSeconds))
-                Finish(app, w, null, $"본 창이 {LimitSeconds}초 안에 뜨지 않았다");
+                Finish(app, window, null, $"본 창이 {LimitSeconds}초 안에 뜨지 않았다");
         };
         _timer.Start();
     }

@@ -24,7 +24,7 @@ public static class HoverGrow {
     if (d is not FrameworkElement element)
       return;
     element.RenderTransformOrigin = new(.5, .5);
-    if (element.RenderTransform is not ScaleTransform || ((Freezable)element.RenderTransform).IsFrozen)
+    if (element.RenderTransform is not ScaleTransform || element.RenderTransform.IsFrozen)
       element.RenderTransform = new ScaleTransform(1, 1);
     if (element.IsLoaded)
       Hook(element);

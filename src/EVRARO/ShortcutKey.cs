@@ -25,12 +25,12 @@ public readonly record struct ShortcutKey(ModifierKeys Modifiers, Key Key)
             if (modifier == ModifierKeys.None || modifiers.HasFlag(modifier)) return false;
             modifiers |= modifier;
         }
-        var token_ = tokens[^1];
-        var named = Array.Find(Names, n => string.Equals(n.Name, token_, StringComparison.OrdinalIgnoreCase));
+        var last = tokens[^1];
+        var named = Array.Find(Names, n => string.Equals(n.Name, last, StringComparison.OrdinalIgnoreCase));
         Key key;
         if (named.Name is not null) key = named.Key;
-        else if (token_.Length == 1 && char.IsDigit(token_[0])) key = Key.D0 + (token_[0] - '0');
-        else if (!Enum.TryParse(token_, true, out key)) return false;
+        else if (last.Length == 1 && char.IsDigit(last[0])) key = Key.D0 + (last[0] - '0');
+        else if (!Enum.TryParse(last, true, out key)) return false;
         if (!IsBindable(key)) return false;
         shortcut = new ShortcutKey(modifiers, key);
         return true;
