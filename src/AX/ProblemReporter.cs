@@ -395,7 +395,7 @@ namespace AX
                     case "fatal":
                         new Thread(() => throw new InvalidOperationException("AX_CRASH_TEST fatal · 시험용 다른 스레드 예외")) { IsBackground = true }.Start();
                         break;
-                    case "native": { memset(IntPtr.Zero, 0, (UIntPtr)16); break; }
+                    case "native": { memset(IntPtr.Zero, 0, 16); break; }
                     case "failfast":
                         RaiseFailFastException(IntPtr.Zero, IntPtr.Zero, 0);
                         break;

@@ -178,8 +178,8 @@ public sealed class ShotSettings : SettingsBook<ShotSettings.State>
             state = state with { ShotStepInkSwatches = stepInkSwatches };
         if (saved.TryGetValue("shotBoard", out var shotBoard))
         {
-            var p = SettingsFolder.FromStored(shotBoard);
-            if (p != null) state = state with { ShotBoard = p };
+            var board = SettingsFolder.FromStored(shotBoard);
+            if (board != null) state = state with { ShotBoard = board };
         }
         state = state with
         {

@@ -55,16 +55,16 @@ public sealed class UpdateCorner : StackPanel
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
         };
         path.SetResourceReference(Path.DataProperty, icon);
-        var b = new Button
+        var button = new Button
         {
             Width = Step, Height = Step, Cursor = Cursors.Hand, ToolTip = tip,
             Template = new ControlTemplate(typeof(Button)) { VisualTree = new FrameworkElementFactory(typeof(ContentPresenter)) },
             // HitTest 영역 보장을 위한 투명 배경 래퍼
             Content = new Border { Background = Brushes.Transparent, Child = path },
         };
-        AutomationProperties.SetName(b, name);
-        b.MouseEnter += (_, _) => stroke.Color = UpdateButton.Parse(ExplorerLook.GearHoverIcon);
-        b.MouseLeave += (_, _) => stroke.Color = UpdateButton.Parse(ExplorerLook.CornerIconColor);
-        return b;
+        AutomationProperties.SetName(button, name);
+        button.MouseEnter += (_, _) => stroke.Color = UpdateButton.Parse(ExplorerLook.GearHoverIcon);
+        button.MouseLeave += (_, _) => stroke.Color = UpdateButton.Parse(ExplorerLook.CornerIconColor);
+        return button;
     }
 }
